@@ -16,6 +16,144 @@ using UnityEngine.InputSystem;
 
 namespace PeakTwitchIntegration
 {
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
+    internal sealed class Plugin : BaseUnityPlugin
+    {
+        internal const string PluginGuid = "com.peaktwitchintegration";
+        internal const string PluginName = "PEAK Twitch Integration";
+        internal const string PluginVersion = "1.0.0";
+
+        private static ConfigEntry<string> _twitchClientId, _twitchAuthUrl, _twitchApiUrl, _twitchEventSubUrl;
+        private static ConfigEntry<bool> _processingEnabled, _cannonLaunchEnabled, _teammatePushEnabled, _developerToolsEnabled;
+        private static ConfigEntry<float> _equalizedVolumePercent, _cannonLaunchForce, _teammatePushForce;
+        private static ConfigEntry<float> _teammatePushRange, _teammatePushLift, _teammatePushFallProtectionSeconds;
+        private static ConfigEntry<int> _cannonLaunchCost;
+        private static ConfigEntry<Key> _teammatePushKey, _developerTestBotSpawnKey;
+        private static TeammatePushController _teammatePush;
+        private Harmony _harmony;
+
+        internal static ManualLogSource Log { get; private set; }
+        internal static VoiceBalanceRuntime Runtime { get; private set; }
+        internal static TwitchClient Twitch { get; private set; }
+        internal static DeveloperToolsController DeveloperTools { get; private set; }
+
+        internal static string TwitchClientId => _twitchClientId.Value;
+        internal static string TwitchAuthUrl => _twitchAuthUrl.Value.TrimEnd('/');
+        internal static string TwitchApiUrl => _twitchApiUrl.Value.TrimEnd('/');
+        internal static string TwitchEventSubUrl => _twitchEventSubUrl.Value;
+        internal static bool ProcessingEnabled => _processingEnabled.Value;
+        internal static float EqualizedVolumePercent => _equalizedVolumePercent.Value;
+        internal static bool CannonLaunchEnabled => _cannonLaunchEnabled.Value;
+        internal static int CannonLaunchCost => _cannonLaunchCost.Value;
+        internal static float CannonLaunchForce => _cannonLaunchForce.Value;
+        internal static bool TeammatePushEnabled => _teammatePushEnabled.Value;
+        internal static float TeammatePushForce => _teammatePushForce.Value;
+        internal static Key TeammatePushKey => _teammatePushKey.Value;
+        internal static float TeammatePushRange => _teammatePushRange.Value;
+        internal static float TeammatePushLift => _teammatePushLift.Value;
+        internal static float TeammatePushFallProtectionSeconds => _teammatePushFallProtectionSeconds.Value;
+        internal static bool DeveloperToolsEnabled => _developerToolsEnabled.Value;
+        internal static Key DeveloperTestBotSpawnKey => _developerTestBotSpawnKey.Value;
+        internal static float EffectiveTeammatePushForce => _teammatePush.EffectivePushForce;
+        internal static bool CanEditTeammatePushForce => _teammatePush.CanEditPushForce;
+        internal static string TeammatePushForceControlStatus => _teammatePush.ForceControlStatus;
+
+        private void Awake()
+        {
+            Log = Logger;
+            _twitchClientId = Config.Bind("Twitch", "Client ID", string.Empty);
+            _twitchAuthUrl = Config.Bind("Twitch", "Auth URL", "https://id.twitch.tv");
+            _twitchApiUrl = Config.Bind("Twitch", "API URL", "https://api.twitch.tv/helix");
+            _twitchEventSubUrl = Config.Bind("Twitch", "EventSub URL", "wss://eventsub.wss.twitch.tv/ws");
+            _processingEnabled = Config.Bind("Voice Balance", "Enabled", true);
+            _equalizedVolumePercent = Config.Bind("Voice Balance", "Shared Output Percent", 100f);
+            ConfigEntry<bool> autoLevel = Config.Bind("Voice Balance", "Auto Level", true);
+            ConfigEntry<bool> ignoreNonZeroSliders = Config.Bind("Voice Balance", "Ignore Non Zero Sliders", true);
+            ConfigEntry<bool> respectMute = Config.Bind("Voice Balance", "Respect Mute", true);
+            _cannonLaunchEnabled = Config.Bind("Cannon Launch", "Enabled", true);
+            _cannonLaunchCost = Config.Bind("Cannon Launch", "Cost", 500);
+            _cannonLaunchForce = Config.Bind("Cannon Launch", "Force", 1500f);
+            _teammatePushEnabled = Config.Bind("Teammate Push", "Enabled", true);
+            _teammatePushForce = Config.Bind("Teammate Push", "Force", 400f);
+            _teammatePushKey = Config.Bind("Teammate Push", "Key", Key.G);
+            _teammatePushRange = Config.Bind("Teammate Push", "Range", 1.5f);
+            _teammatePushLift = Config.Bind("Teammate Push", "Lift", 150f);
+            _teammatePushFallProtectionSeconds = Config.Bind("Teammate Push", "Fall Protection Seconds", 6f);
+            _developerToolsEnabled = Config.Bind("Developer Tools", "Enabled", false);
+            _developerTestBotSpawnKey = Config.Bind("Developer Tools", "Test Bot Spawn Key", Key.F8);
+            Runtime = new VoiceBalanceRuntime
+            {
+                Enabled = ProcessingEnabled,
+                AutoLevel = autoLevel.Value,
+                IgnoreNonZeroSliders = ignoreNonZeroSliders.Value,
+                RespectMute = respectMute.Value,
+                OutputLevel = EqualizedVolumePercent / 100f
+            };
+
+            _harmony = new Harmony(PluginGuid);
+            _harmony.PatchAll(typeof(Plugin).Assembly);
+            _teammatePush = gameObject.AddComponent<TeammatePushController>();
+            gameObject.AddComponent<CannonLaunchController>();
+            DeveloperTools = gameObject.AddComponent<DeveloperToolsController>();
+            Twitch = new TwitchClient();
+            Log.LogInfo($"{PluginName} {PluginVersion} loaded.");
+            if (Twitch.HasSavedAccount)
+            {
+                Twitch.Connect(false);
+            }
+        }
+
+        private void OnDestroy()
+        {
+            Twitch.Disconnect(false);
+            _harmony.UnpatchAll(PluginGuid);
+        }
+
+        internal static void SetTwitchClientId(string value) => _twitchClientId.Value = (value ?? string.Empty).Trim();
+
+        internal static void SetProcessingEnabled(bool value)
+        {
+            _processingEnabled.Value = value;
+            Runtime.Enabled = value;
+        }
+
+        internal static void SetEqualizedVolumePercent(float value)
+        {
+            _equalizedVolumePercent.Value = Mathf.Clamp(value, 0f, 200f);
+            Runtime.OutputLevel = EqualizedVolumePercent / 100f;
+        }
+
+        internal static void SetCannonLaunchEnabled(bool value)
+        {
+            _cannonLaunchEnabled.Value = value;
+            SynchronizeCannonRewardWhenConnected();
+        }
+
+        internal static void SetCannonLaunchCost(int value)
+        {
+            _cannonLaunchCost.Value = value;
+            SynchronizeCannonRewardWhenConnected();
+        }
+
+        internal static void SetCannonLaunchForce(float value) => _cannonLaunchForce.Value = Mathf.Clamp(value, 250f, 5000f);
+
+        internal static void SetTeammatePushEnabled(bool value) => _teammatePushEnabled.Value = value;
+
+        internal static void SetLocalTeammatePushForce(float value) => _teammatePushForce.Value = value;
+
+        internal static void SetTeammatePushForce(float value) => _teammatePush.SetSharedPushForce(value);
+
+        internal static void SetDeveloperToolsEnabled(bool value) => _developerToolsEnabled.Value = value;
+
+        private static void SynchronizeCannonRewardWhenConnected()
+        {
+            if (Twitch.Snapshot.IsConnected)
+            {
+                Twitch.SynchronizeCannonReward();
+            }
+        }
+    }
+
     internal sealed class TeammatePushController : MonoBehaviour
     {
         internal const float MinimumPushForce = 200f;
@@ -311,7 +449,7 @@ namespace PeakTwitchIntegration
             return false;
         }
 
-        private static string GetBestName(Character character)
+        internal static string GetBestName(Character character)
         {
             string player = character.photonView?.Owner?.NickName ?? string.Empty;
             return string.IsNullOrWhiteSpace(player)

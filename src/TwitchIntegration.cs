@@ -48,4 +48,14 @@ namespace PeakTwitchIntegration
         internal string RewardId { get; set; } = string.Empty;
         internal string RedemptionId { get; set; } = string.Empty;
     }
+
+    internal enum TwitchConnectionState
+    {
+        Disconnected,
+        RequestingAuthorization,
+        WaitingForAuthorization,
+        Connecting,
+        Connected,
+        Reconnecting
+    }
 }

@@ -1,0 +1,85 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace PeakTwitchIntegration;
+
+internal sealed class DeveloperTestBotMarker : MonoBehaviour
+{
+}
+
+internal sealed class DeveloperToolsController : MonoBehaviour
+{
+    private const string InjuryAffliction = "Injury";
+
+    private Character _testBot;
+
+    internal bool CanUseDeveloperTools => Character.localCharacter != null;
+
+    internal string AccessStatus => CanUseDeveloperTools
+        ? "Available: your character is in a level."
+        : "Unavailable: enter a level with your character first.";
+
+    internal int ActiveDummyCount => _testBot != null ? 1 : 0;
+
+    internal string Status { get; private set; } = "No test bot spawned.";
+
+    internal void SpawnOrReplaceTestBot()
+    {
+        if (!CanUseDeveloperTools)
+        {
+            Status = AccessStatus;
+            return;
+        }
+
+        RemoveTestBots();
+        Transform local = Character.localCharacter.transform;
+        Vector3 ahead = Vector3.ProjectOnPlane(local.forward, Vector3.up).normalized;
+        GameObject bot = new("PEAK Push Test Bot", typeof(Character), typeof(CharacterMovement), typeof(Collider), typeof(DeveloperTestBotMarker));
+        bot.transform.position = local.position + ahead;
+        bot.transform.forward = ahead * -1f;
+        _testBot = bot.GetComponent<Character>();
+        _testBot.characterName = "TestBot";
+        _testBot.isBot = true;
+        Status = $"Spawned a test bot one metre in front of you at {bot.transform.position}.";
+        Plugin.Log.LogInfo(Status);
+    }
+
+    internal void RemoveTestBots()
+    {
+        if (_testBot == null)
+        {
+            return;
+        }
+
+        Destroy(_testBot.gameObject);
+        _testBot = null;
+        Status = "Removed the test bot.";
+        Plugin.Log.LogInfo(Status);
+    }
+
+    private void Update()
+    {
+        if (Plugin.DeveloperToolsEnabled && Keyboard.current[Plugin.DeveloperTestBotSpawnKey].wasPressedThisFrame)
+        {
+            SpawnOrReplaceTestBot();
+        }
+    }
+
+    private void OnGUI()
+    {
+        if (_testBot == null)
+        {
+            return;
+        }
+
+        CharacterData data = _testBot.data;
+        data.afflictions.TryGetValue(InjuryAffliction, out float injury);
+        string afflictions = string.Join(", ", data.afflictions
+            .Where(affliction => affliction.Key != InjuryAffliction && affliction.Value > 0f)
+            .Select(affliction => $"{affliction.Key} {affliction.Value:P0}"));
+        GUI.Label(
+            new Rect(20f, Screen.height - 60f, 520f, 28f),
+            $"TEST BOT   Stamina: {data.currentStamina:P0}   |   Afflictions: {(afflictions.Length == 0 ? "none" : afflictions)}   |   INJURY: {injury:P0}");
+    }
+}

@@ -1,0 +1,187 @@
+// Stand-in for the Unity engine (UnityEngine): objects, components, the frame loop, time, input and physics,
+// only as far as the plug-in and the example use them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine;
+
+public enum HideFlags { None, HideAndDontSave = 61 }
+public enum KeyCode { None, Escape }
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
+
+public class Object
+{
+  private static int _nextId;
+  private readonly int _id = ++_nextId;
+  internal bool destroyed;
+  public string name;
+  public HideFlags hideFlags;
+  public int GetInstanceID() => _id;
+  public static bool operator ==(Object a, Object b) => a is null || a.destroyed ? b is null || b.destroyed : ReferenceEquals(a, b);
+  public static bool operator !=(Object a, Object b) => !(a == b);
+  public static implicit operator bool(Object o) => o != null;
+  internal virtual void DestroyNow() => destroyed = true;
+  public static void Destroy(Object obj) => obj?.DestroyNow();
+  public static T[] FindObjectsOfType<T>() => GameObject.All.SelectMany(o => o.components.OfType<T>()).ToArray();
+  public static void DontDestroyOnLoad(GameObject target) => target.scene = default;
+
+  public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
+  {
+    var copy = new GameObject(original.name + "(Clone)");
+    original.components.Skip(1).Select(c => c.Clone()).ToList().ForEach(c => copy.Attach(c));
+    copy.transform.SetParent(parent, worldPositionStays);
+    original.transform.children.ToList().ForEach(child => Instantiate(child.gameObject, copy.transform, false));
+    return copy;
+  }
+}
+
+public sealed class GameObject : Object
+{
+  internal static readonly List<GameObject> All = new List<GameObject>();
+  internal readonly List<Component> components = new List<Component>();
+  public readonly Transform transform;
+  public Scene scene = SceneManager.GetActiveScene();
+  public bool activeSelf { get; private set; } = true;
+  public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+  public GameObject(string name, params Type[] types)
+  {
+    this.name = name;
+    transform = (Transform)AddComponent(types.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
+    All.Add(this);
+    types.Where(t => !typeof(Transform).IsAssignableFrom(t)).ToList().ForEach(t => AddComponent(t));
+  }
+
+  public Component AddComponent(Type type) => Attach((Component)Activator.CreateInstance(type, true));
+  public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+  public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
+  public T[] GetComponentsInChildren<T>(bool includeInactive) => components.OfType<T>().Concat(transform.children
+    .Where(c => includeInactive || c.gameObject.activeSelf).SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
+
+  internal Component Attach(Component component)
+  {
+    component.gameObject = this;
+    components.Add(component);
+    (component as MonoBehaviour)?.Call("Awake");
+    return component;
+  }
+
+  public void SetActive(bool value)
+  {
+    if (!value && activeInHierarchy)
+      GetComponentsInChildren<MonoBehaviour>(false).Where(b => b.enabled).ToList().ForEach(b => b.Call("OnDisable"));
+    activeSelf = value;
+  }
+
+  internal override void DestroyNow()
+  {
+    SetActive(false);
+    transform.children.ToList().ForEach(child => child.gameObject.DestroyNow());
+    components.OfType<MonoBehaviour>().ToList().ForEach(b => b.Call("OnDestroy"));
+    components.ForEach(c => c.destroyed = true);
+    transform.SetParent(null, false);
+    All.Remove(this);
+    destroyed = true;
+  }
+}
+
+public class Component : Object
+{
+  public GameObject gameObject { get; internal set; }
+  public Transform transform => gameObject.transform;
+  public T GetComponent<T>() => gameObject.GetComponent<T>();
+  public T GetComponentInParent<T>() => GetComponent<T>() ?? (transform.parent == null ? default : transform.parent.GetComponentInParent<T>());
+  internal virtual Component Clone() => (Component)MemberwiseClone();
+}
+
+public class Behaviour : Component { public bool enabled = true; }
+
+public class MonoBehaviour : Behaviour
+{
+  internal bool started;
+  internal override Component Clone() { var copy = (MonoBehaviour)base.Clone(); copy.started = false; return copy; }
+
+  internal void Call(string method)
+  {
+    try { GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(this, null); }
+    catch (TargetInvocationException exception) { Debug.Log(exception.InnerException); }
+  }
+}
+
+public class Transform : Component
+{
+  internal readonly List<Transform> children = new List<Transform>();
+  public Vector3 position, forward = Vector3.forward;
+  public Transform parent { get; private set; }
+  public int childCount => children.Count;
+  public int GetSiblingIndex() => parent.children.IndexOf(this);
+  public void SetSiblingIndex(int index) { parent.children.Remove(this); parent.children.Insert(index, this); }
+  public void SetParent(Transform newParent, bool worldPositionStays) { parent?.children.Remove(this); parent = newParent; newParent?.children.Add(this); }
+}
+
+public class RectTransform : Transform { public Vector2 anchorMin, anchorMax, pivot, anchoredPosition, sizeDelta; }
+
+/// <summary>The host's frame: Start once, then Update, then OnGUI on active, enabled behaviours.</summary>
+public static class PlayerLoop
+{
+  public static void RunFrame()
+  {
+    Time.frameCount++;
+    Time.time += 0.02f;
+    List<MonoBehaviour> Live() => GameObject.All.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>()).Where(b => b.enabled && !b.destroyed).ToList();
+    Live().Where(b => !b.started).ToList().ForEach(b => { b.started = true; b.Call("Start"); });
+    Live().ForEach(b => b.Call("Update"));
+    GUI.BeginFrame();
+    Live().ForEach(b => b.Call("OnGUI"));
+    GUI.EndFrame();
+    Input.Pressed.Clear();
+  }
+}
+
+public static class Time
+{
+  public static int frameCount;
+  public static float time;
+  public static float unscaledTime => time;
+}
+
+public static class Input
+{
+  /// <summary>Key presses for the next frame.</summary>
+  public static readonly HashSet<string> Pressed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+  public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key.ToString());
+}
+
+public static class Screen { public const int width = 1920, height = 1080; }
+public static class Debug { public static void Log(object message) => Console.WriteLine(message); }
+
+public static class Application
+{
+  public static event Action<string> UrlOpened;
+  public static void OpenURL(string url) { Debug.Log("Opened in the browser: " + url); UrlOpened?.Invoke(url); }
+}
+
+public class Collider : Component { public float radius = 0.5f; }
+
+public struct RaycastHit
+{
+  public Collider collider;
+  public float distance;
+}
+
+public static class Physics
+{
+  public const int DefaultRaycastLayers = -5;
+
+  /// <summary>Colliders are spheres of their radius around their objects.</summary>
+  public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query) =>
+    GameObject.All.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<Collider>()).Select(collider =>
+    {
+      Vector3 toCenter = collider.transform.position - origin;
+      float along = Vector3.Dot(toCenter, direction.normalized), inside = collider.radius * collider.radius - toCenter.sqrMagnitude + along * along;
+      return new RaycastHit { collider = collider, distance = inside < 0f || along < -collider.radius ? float.MaxValue : Math.Max(0f, along - (float)Math.Sqrt(inside)) };
+    }).Where(hit => hit.distance <= maxDistance).ToArray();
+}
