@@ -1,5 +1,4 @@
-// The host example: loads the plug-in as BepInEx's chainloader does, builds PEAK's scenes from the stand-ins,
-// runs frames and turns each typed line into one player action for the next frame.
+// The host example: loads the plug-in as BepInEx does and turns each typed line into a player's action.
 using System;
 using System.IO;
 using System.Linq;
@@ -33,7 +32,6 @@ public static class Host
     }
   }
 
-  /// <summary>Loads the plug-in; a Twitch address is first written into its settings, as a user would.</summary>
   public static void Start(string configPath, string twitchUrl)
   {
     Object.Destroy(_manager);
@@ -106,7 +104,7 @@ public static class Host
           PlayerLoop.RunFrame();
         break;
       default:
-        Console.WriteLine("Actions: menu | level NAME [host|client [FORCE]] | teammate NAME X Y Z | pause | button NAME | click N | set N VALUE | key KEY | land NAME HEIGHT | voice NAME LOUDNESS [FRAMES] | frames N | quit");
+        Console.WriteLine("Unknown action; README.md lists them.");
         return;
     }
 

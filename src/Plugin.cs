@@ -126,13 +126,13 @@ namespace PeakTwitchIntegration
         internal static void SetCannonLaunchEnabled(bool value)
         {
             _cannonLaunchEnabled.Value = value;
-            SynchronizeCannonRewardWhenConnected();
+            Twitch.SynchronizeCannonReward();
         }
 
         internal static void SetCannonLaunchCost(int value)
         {
             _cannonLaunchCost.Value = value;
-            SynchronizeCannonRewardWhenConnected();
+            Twitch.SynchronizeCannonReward();
         }
 
         internal static void SetCannonLaunchForce(float value) => _cannonLaunchForce.Value = Mathf.Clamp(value, 250f, 5000f);
@@ -144,14 +144,6 @@ namespace PeakTwitchIntegration
         internal static void SetTeammatePushForce(float value) => _teammatePush.SetSharedPushForce(value);
 
         internal static void SetDeveloperToolsEnabled(bool value) => _developerToolsEnabled.Value = value;
-
-        private static void SynchronizeCannonRewardWhenConnected()
-        {
-            if (Twitch.Snapshot.IsConnected)
-            {
-                Twitch.SynchronizeCannonReward();
-            }
-        }
     }
 
     internal sealed class TeammatePushController : MonoBehaviour

@@ -1,5 +1,4 @@
-// Stand-in for BepInEx 5: the plug-in attribute and base class, the log source (printed to the console), the
-// paths, and the config file (a real .cfg file, saved whenever a value is set).
+// Stand-in for BepInEx 5: plug-in base, console log, paths and a real .cfg config file, saved on every set.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -62,7 +61,7 @@ namespace BepInEx.Configuration
   {
     private readonly string _path;
     private readonly Dictionary<(string Section, string Key), string> _values = new Dictionary<(string, string), string>();
-    private readonly List<Action> _bound = new List<Action>();
+    private readonly List<Action> _bound = new();
 
     public ConfigFile(string configPath, bool saveOnInit)
     {

@@ -1,5 +1,4 @@
-// Stand-in for PEAK's game classes (global namespace), only the members that the plug-in and the example use.
-// Methods that the plug-in patches are not inlined and do their plain work, so a patch's effect shows.
+// Stand-in for PEAK's game classes; patched methods are not inlined and do their plain work.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -17,15 +16,15 @@ public class CharacterData
   public bool dead, passedOut, fullyPassedOut;
   public float currentStamina = 1f, fallSeconds;
   public Vector3 lastForce;
-  public readonly Dictionary<string, float> afflictions = new Dictionary<string, float>();
+  public readonly Dictionary<string, float> afflictions = new();
 }
 
 public class Character : MonoBehaviour
 {
   public static Character localCharacter;
-  public static readonly List<Character> AllCharacters = new List<Character>();
-  public CharacterData data = new CharacterData();
-  public CharacterRefs refs = new CharacterRefs();
+  public static readonly List<Character> AllCharacters = new();
+  public CharacterData data = new();
+  public CharacterRefs refs = new();
   public bool isBot, isZombie, isScoutmaster;
   public string characterName;
   public PhotonView photonView => GetComponent<PhotonView>();
@@ -36,19 +35,18 @@ public class Character : MonoBehaviour
   public void RPCA_Fall(float seconds, float delay)
   {
     data.fallSeconds = seconds;
-    Debug.Log($"{characterName} falls over for {seconds:0.0} s.");
+    Console.WriteLine($"{characterName} falls over for {seconds:0.0} s.");
   }
 
   public void RPCA_AddForceToBodyPart(BodypartType bodypart, Vector3 position, Vector3 force)
   {
     data.lastForce = force;
-    Debug.Log($"{characterName} receives force {force} ({force.magnitude:0}).");
+    Console.WriteLine($"{characterName} receives force {force} ({force.magnitude:0}).");
   }
 }
 
 public class CharacterMovement : MonoBehaviour
 {
-  /// <summary>The host's landing after a fall of the given height.</summary>
   public void Land(float fallHeight) => CheckFallDamage(fallHeight);
 
   [MethodImpl(MethodImplOptions.NoInlining)]
@@ -58,7 +56,7 @@ public class CharacterMovement : MonoBehaviour
     float injury = Math.Max(0f, (fallHeight - 4f) * 0.04f);
     character.data.afflictions.TryGetValue("Injury", out float current);
     character.data.afflictions["Injury"] = Math.Min(1f, current + injury);
-    Debug.Log($"{character.characterName} lands after {fallHeight:0.#} m: injury +{injury:P0}.");
+    Console.WriteLine($"{character.characterName} lands after {fallHeight:0.#} m: injury +{injury:P0}.");
   }
 }
 
@@ -101,6 +99,6 @@ public class CharacterVoiceHandler : MonoBehaviour
 
 public static class AudioLevels
 {
-  public static readonly Dictionary<string, float> Levels = new Dictionary<string, float>();
+  public static readonly Dictionary<string, float> Levels = new();
   public static float GetPlayerLevel(string userId) => Levels.TryGetValue(userId, out float level) ? level : 0.5f;
 }

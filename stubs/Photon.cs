@@ -1,5 +1,4 @@
-// Stand-in for Photon PUN, Realtime and Voice: one local client that stands for every client of the room, so
-// RPCs and events are delivered in this process; room properties are a Hashtable; the host sets the room flags.
+// Stand-in for Photon PUN, Realtime and Voice: this process stands for every client, so RPCs and events arrive here.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,7 +28,7 @@ namespace Photon.Realtime
 
   public class Room
   {
-    public readonly Hashtable CustomProperties = new Hashtable();
+    public readonly Hashtable CustomProperties = new();
 
     public bool SetCustomProperties(Hashtable properties)
     {
@@ -53,7 +52,7 @@ namespace Photon.Pun
     public static Room CurrentRoom;
     public static bool IsMasterClient;
     public static Player LocalPlayer;
-    public static readonly LoadBalancingClient NetworkingClient = new LoadBalancingClient();
+    public static readonly LoadBalancingClient NetworkingClient = new();
     public static bool InRoom => CurrentRoom != null;
 
     public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions options, SendOptions sendOptions)
@@ -89,7 +88,6 @@ namespace Photon.Voice.Unity
 {
   public class Speaker : MonoBehaviour
   {
-    /// <summary>The network's delivery of a remote player's voice frame.</summary>
     public void Receive(FrameOut<float> frame) => OnAudioFrame(frame);
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,5 +1,4 @@
-// Stand-in for Windows DPAPI (System.Security.Cryptography.ProtectedData), which does not run off Windows:
-// AES with a key derived from the current user and machine, so only that user here can read the data back.
+// Stand-in for Windows DPAPI (ProtectedData), which does not run off Windows: AES keyed by user and machine.
 using System.Linq;
 using System.Text;
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's scenes (UnityEngine.SceneManagement): a scene is a number that its objects carry.
+// Stand-in for Unity's scenes: a scene is a number that its objects carry.
 using System.Linq;
 
 namespace UnityEngine.SceneManagement;
@@ -16,7 +16,6 @@ public static class SceneManager
   public static Scene GetActiveScene() => _active;
   public static void MoveGameObjectToScene(GameObject gameObject, Scene scene) => gameObject.scene = scene;
 
-  /// <summary>Unloads the active scene's objects and makes a new, empty scene active.</summary>
   public static void LoadScene(string sceneName)
   {
     _active.GetRootGameObjects().ToList().ForEach(Object.Destroy);

@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): objects, components, the frame loop, time, input and physics,
-// only as far as the plug-in and the example use them.
+// Stand-in for the Unity engine: objects, components, the frame loop, time, input and physics.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,7 +21,6 @@ public class Object
   public int GetInstanceID() => _id;
   public static bool operator ==(Object a, Object b) => a is null || a.destroyed ? b is null || b.destroyed : ReferenceEquals(a, b);
   public static bool operator !=(Object a, Object b) => !(a == b);
-  public static implicit operator bool(Object o) => o != null;
   internal virtual void DestroyNow() => destroyed = true;
   public static void Destroy(Object obj) => obj?.DestroyNow();
   public static T[] FindObjectsOfType<T>() => GameObject.All.SelectMany(o => o.components.OfType<T>()).ToArray();
@@ -31,7 +29,7 @@ public class Object
   public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
   {
     var copy = new GameObject(original.name + "(Clone)");
-    original.components.Skip(1).Select(c => c.Clone()).ToList().ForEach(c => copy.Attach(c));
+    original.components.Skip(1).ToList().ForEach(c => copy.Attach(c.Clone()));
     copy.transform.SetParent(parent, worldPositionStays);
     original.transform.children.ToList().ForEach(child => Instantiate(child.gameObject, copy.transform, false));
     return copy;
@@ -40,8 +38,8 @@ public class Object
 
 public sealed class GameObject : Object
 {
-  internal static readonly List<GameObject> All = new List<GameObject>();
-  internal readonly List<Component> components = new List<Component>();
+  internal static readonly List<GameObject> All = new();
+  internal readonly List<Component> components = new();
   public readonly Transform transform;
   public Scene scene = SceneManager.GetActiveScene();
   public bool activeSelf { get; private set; } = true;
@@ -50,9 +48,9 @@ public sealed class GameObject : Object
   public GameObject(string name, params Type[] types)
   {
     this.name = name;
-    transform = (Transform)AddComponent(types.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
+    transform = (Transform)AddComponent(typeof(RectTransform));
     All.Add(this);
-    types.Where(t => !typeof(Transform).IsAssignableFrom(t)).ToList().ForEach(t => AddComponent(t));
+    types.Where(t => t != typeof(RectTransform)).ToList().ForEach(t => AddComponent(t));
   }
 
   public Component AddComponent(Type type) => Attach((Component)Activator.CreateInstance(type, true));
@@ -80,7 +78,7 @@ public sealed class GameObject : Object
   {
     SetActive(false);
     transform.children.ToList().ForEach(child => child.gameObject.DestroyNow());
-    components.OfType<MonoBehaviour>().ToList().ForEach(b => b.Call("OnDestroy"));
+    components.ForEach(c => (c as MonoBehaviour)?.Call("OnDestroy"));
     components.ForEach(c => c.destroyed = true);
     transform.SetParent(null, false);
     All.Remove(this);
@@ -107,13 +105,13 @@ public class MonoBehaviour : Behaviour
   internal void Call(string method)
   {
     try { GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(this, null); }
-    catch (TargetInvocationException exception) { Debug.Log(exception.InnerException); }
+    catch (TargetInvocationException exception) { Console.WriteLine(exception.InnerException); }
   }
 }
 
 public class Transform : Component
 {
-  internal readonly List<Transform> children = new List<Transform>();
+  internal readonly List<Transform> children = new();
   public Vector3 position, forward = Vector3.forward;
   public Transform parent { get; private set; }
   public int childCount => children.Count;
@@ -130,7 +128,7 @@ public static class PlayerLoop
   public static void RunFrame()
   {
     Time.frameCount++;
-    Time.time += 0.02f;
+    Time.unscaledTime += 0.02f;
     List<MonoBehaviour> Live() => GameObject.All.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>()).Where(b => b.enabled && !b.destroyed).ToList();
     Live().Where(b => !b.started).ToList().ForEach(b => { b.started = true; b.Call("Start"); });
     Live().ForEach(b => b.Call("Update"));
@@ -144,39 +142,31 @@ public static class PlayerLoop
 public static class Time
 {
   public static int frameCount;
-  public static float time;
-  public static float unscaledTime => time;
+  public static float unscaledTime;
+  public static float time => unscaledTime;
 }
 
 public static class Input
 {
-  /// <summary>Key presses for the next frame.</summary>
-  public static readonly HashSet<string> Pressed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+  public static readonly HashSet<string> Pressed = new(StringComparer.OrdinalIgnoreCase);
   public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key.ToString());
 }
 
 public static class Screen { public const int width = 1920, height = 1080; }
-public static class Debug { public static void Log(object message) => Console.WriteLine(message); }
 
 public static class Application
 {
   public static event Action<string> UrlOpened;
-  public static void OpenURL(string url) { Debug.Log("Opened in the browser: " + url); UrlOpened?.Invoke(url); }
+  public static void OpenURL(string url) { Console.WriteLine("Opened in the browser: " + url); UrlOpened?.Invoke(url); }
 }
 
 public class Collider : Component { public float radius = 0.5f; }
-
-public struct RaycastHit
-{
-  public Collider collider;
-  public float distance;
-}
+public struct RaycastHit { public Collider collider; public float distance; }
 
 public static class Physics
 {
   public const int DefaultRaycastLayers = -5;
 
-  /// <summary>Colliders are spheres of their radius around their objects.</summary>
   public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query) =>
     GameObject.All.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<Collider>()).Select(collider =>
     {

@@ -1,6 +1,5 @@
-// Stand-in for Unity's IMGUI (GUI, GUILayout, GUIStyle), uGUI (UnityEngine.UI), TextMeshPro (TMPro) and the Input
-// System (UnityEngine.InputSystem). IMGUI draws nothing: each frame's labels and numbered controls go to a
-// transcript, and the host can queue "click control N" or "set control N to V" for the next frame.
+// Stand-in for Unity's IMGUI, uGUI, TextMeshPro and Input System. IMGUI writes each frame's labels and numbered
+// controls to a transcript; the host queues clicks and values for control N.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,7 +13,7 @@ namespace UnityEngine
 
   public class GUIStyle
   {
-    public GUIStyleState normal = new GUIStyleState(), onNormal = new GUIStyleState();
+    public GUIStyleState normal = new(), onNormal = new();
     public FontStyle fontStyle;
     public TextAnchor alignment;
     public RectOffset border, padding, margin;
@@ -23,17 +22,15 @@ namespace UnityEngine
 
   public static class GUI
   {
-    /// <summary>Clicks (value null) or new values for control N in the next frame.</summary>
-    public static readonly Dictionary<int, string> Pending = new Dictionary<int, string>();
-    private static readonly List<string> Lines = new List<string>();
+    public static readonly Dictionary<int, string> Pending = new();
+    private static readonly List<string> Lines = new();
     private static int _controls;
     public delegate void WindowFunction(int id);
-    public static GUISkin skin = new GUISkin();
+    public static GUISkin skin = new();
     public static bool enabled = true;
     public static int depth;
     public static Color color, contentColor, backgroundColor;
 
-    /// <summary>What the last frame drew: labels, and controls numbered in drawing order.</summary>
     public static string Transcript { get; private set; }
 
     internal static void BeginFrame() { Lines.Clear(); _controls = 0; }
@@ -56,11 +53,10 @@ namespace UnityEngine
   public static class GUILayout
   {
     public static GUILayoutOption Width(float width) => null;
-    public static void Label(string text, params GUILayoutOption[] options) => GUI.Text(text);
-    public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Text(text);
-    public static bool Button(string text, params GUILayoutOption[] options) => GUI.Control("<" + text + ">", out _);
+    public static void Label(string text, params object[] options) => GUI.Text(text);
+    public static bool Button(string text, params object[] options) => GUI.Control("<" + text + ">", out _);
     public static bool Toggle(bool value, string text) => GUI.Control($"[{(value ? "x" : " ")}] {text}", out _) != value;
-    public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Control($"text \"{text}\"", out string value) ? value : text;
+    public static string TextField(string text, int maxLength, params object[] options) => GUI.Control($"text \"{text}\"", out string value) ? value : text;
     public static float HorizontalSlider(float value, float left, float right) =>
       GUI.Control($"slider {value:0.##} ({left:0}-{right:0})", out string set) ? Mathf.Clamp(float.Parse(set, CultureInfo.InvariantCulture), left, right) : value;
     public static void Space(float pixels) { }
@@ -110,14 +106,14 @@ namespace UnityEngine.UI
   {
     public class ButtonClickedEvent
     {
-      private readonly List<Action> _listeners = new List<Action>();
+      private readonly List<Action> _listeners = new();
       public void AddListener(Action listener) => _listeners.Add(listener);
       public void RemoveListener(Action listener) => _listeners.Remove(listener);
       public void RemoveAllListeners() => _listeners.Clear();
       public void Invoke() => Array.ForEach(_listeners.ToArray(), listener => listener());
     }
 
-    public ButtonClickedEvent onClick { get; private set; } = new ButtonClickedEvent();
+    public ButtonClickedEvent onClick { get; private set; } = new();
     internal override Component Clone() { var copy = (Button)base.Clone(); copy.onClick = new ButtonClickedEvent(); return copy; }
   }
 }
@@ -129,11 +125,11 @@ namespace TMPro
 
 namespace UnityEngine.InputSystem
 {
-  public enum Key { None, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Escape, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10 }
+  public enum Key { None, E, F, G, H, Q, R, T, Escape, F8 }
 
   public sealed class Keyboard
   {
-    public static Keyboard current = new Keyboard();
+    public static Keyboard current = new();
     public KeyControl this[Key key] => new KeyControl { wasPressedThisFrame = Input.Pressed.Contains(key.ToString()) };
   }
 

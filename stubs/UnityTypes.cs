@@ -1,4 +1,4 @@
-// Stand-in for Unity's value types, textures and sprites (UnityEngine): plain data, no rendering.
+// Stand-in for Unity's value types, textures and sprites: plain data, no rendering.
 using System;
 
 namespace UnityEngine;

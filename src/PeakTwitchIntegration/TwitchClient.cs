@@ -16,10 +16,7 @@ using Newtonsoft.Json.Linq;
 
 namespace PeakTwitchIntegration;
 
-/// <summary>
-/// Twitch account, Cannon Launch reward and EventSub session, on background tasks; the game reads
-/// the state only through <see cref="Snapshot"/>.
-/// </summary>
+/// <summary>Works on background tasks; the game reads its state only through <see cref="Snapshot"/>.</summary>
 internal sealed class TwitchClient
 {
     private const string CannonRewardTitle = "[PEAK] Cannon Launch";
@@ -108,7 +105,6 @@ internal sealed class TwitchClient
 
     internal bool TryTakeRedemption(out CannonLaunchRedemption redemption) => _redemptions.TryDequeue(out redemption);
 
-    /// <summary>FULFILLED keeps the viewer's points; CANCELED refunds them.</summary>
     internal void CompleteRedemption(CannonLaunchRedemption redemption, bool fulfilled, string outcome)
     {
         Plugin.Log.LogInfo("Cannon Launch: " + outcome);
@@ -121,7 +117,7 @@ internal sealed class TwitchClient
             "PATCH",
             $"/channel_points/custom_rewards/redemptions?broadcaster_id={_broadcasterId}&reward_id={redemption.RewardId}&id={redemption.RedemptionId}",
             new JObject { ["status"] = fulfilled ? "FULFILLED" : "CANCELED" }))
-            .ContinueWith(task => Plugin.Log.LogWarning("Could not complete the redemption: " + task.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
+            .ContinueWith(task => Plugin.Log.LogWarning(task.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
     }
 
     private async Task RunAsync(bool newAuthorization, CancellationTokenSource session)
@@ -171,8 +167,11 @@ internal sealed class TwitchClient
         using var request = new HttpRequestMessage(HttpMethod.Get, Plugin.TwitchAuthUrl + "/oauth2/validate");
         request.Headers.Authorization = new AuthenticationHeaderValue("OAuth", _accessToken);
         using HttpResponseMessage response = await _http.SendAsync(request);
-        return response.IsSuccessStatusCode || (await PostFormAsync("client_id", _clientId, "grant_type", "refresh_token", "refresh_token", _refreshToken)).Ok;
+        return response.IsSuccessStatusCode || await RefreshAsync();
     }
+
+    private async Task<bool> RefreshAsync() =>
+        (await PostFormAsync("client_id", _clientId, "grant_type", "refresh_token", "refresh_token", _refreshToken)).Ok;
 
     private async Task AuthorizeAsync(CancellationToken cancellation)
     {
@@ -213,7 +212,6 @@ internal sealed class TwitchClient
         }
     }
 
-    /// <summary>Asks for tokens and saves them encrypted; false with Twitch's message when refused.</summary>
     private async Task<(bool Ok, string Message)> PostFormAsync(params string[] pairs)
     {
         var form = new Dictionary<string, string>();
@@ -259,8 +257,7 @@ internal sealed class TwitchClient
         request.Content = body == null ? null : new StringContent(body.ToString(), Encoding.UTF8, "application/json");
         using HttpResponseMessage response = await _http.SendAsync(request);
         string text = await response.Content.ReadAsStringAsync();
-        if (response.StatusCode == HttpStatusCode.Unauthorized && retry &&
-            (await PostFormAsync("client_id", _clientId, "grant_type", "refresh_token", "refresh_token", _refreshToken)).Ok)
+        if (response.StatusCode == HttpStatusCode.Unauthorized && retry && await RefreshAsync())
         {
             return await SendApiAsync(method, pathAndQuery, body, false);
         }

@@ -36,10 +36,7 @@ internal static class VoiceProcessorRegistry
     }
 }
 
-/// <summary>
-/// One remote speaker's incoming voice: noise suppression, then automatic leveling to a common
-/// loudness, then the shared output level.
-/// </summary>
+/// <summary>Noise suppression, then leveling to a common loudness, then the shared output level.</summary>
 internal sealed class VoiceProcessor
 {
     private const float TargetLevel = 0.1f;

@@ -1,7 +1,5 @@
-// Stand-in for Twitch's servers on 127.0.0.1: device-code sign-in (opening the activation address approves the code
-// for "streamer"), token validation and refresh, Helix users, custom rewards, redemption statuses, EventSub
-// subscriptions and the EventSub WebSocket. A viewer's redemption: POST /redeem?user=VIEWER&input=TEXT.
-// All it keeps: GET /state.
+// Stand-in for Twitch's id, Helix and EventSub servers on 127.0.0.1; opening an activation address approves it for
+// "streamer". A redemption: POST /redeem?user=VIEWER&input=TEXT; all it keeps: GET /state.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;

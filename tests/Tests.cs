@@ -1,46 +1,67 @@
 using System;
 using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
+using System.Net.Http;
+using System.Text.Json.Nodes;
+using System.Threading;
 using HarmonyLib;
-using Photon.Pun;
-using Photon.Voice;
-using Photon.Voice.Unity;
 using PeakTwitchIntegration;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
+using Button = UnityEngine.UI.Button;
 using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class GameTests
+public class Tests
 {
+  private static readonly HttpClient Http = new();
   private static readonly float[] Wave = Enumerable.Range(0, 480).Select(i => MathF.Sin(i * 0.13f)).ToArray();
   private readonly string _config = Directory.CreateTempSubdirectory().FullName;
 
-  public GameTests() => Host.Start(_config, null);
+  public Tests() => Host.Start(_config, null);
 
-  internal static void Play(params string[] lines) => Array.ForEach(lines, Host.Do);
-
+  private static void Play(params string[] lines) => Array.ForEach(lines, Host.Do);
   private static Button ButtonNamed(string name) => Object.FindObjectsOfType<Button>().Single(b => b.gameObject.name == name);
-
+  private static CharacterData Data(string name) => Host.Find(name).data;
   private static float Rms(float[] samples) => MathF.Sqrt(samples.Average(s => s * s));
 
   private static float Voice(string player, float loudness)
   {
     float[] samples = null;
     for (int frame = 0; frame < 60; frame++)
-      Host.Find(player).GetComponent<Speaker>().Receive(new FrameOut<float>(samples = Wave.Select(s => s * loudness).ToArray()));
+      Host.Find(player).GetComponent<Photon.Voice.Unity.Speaker>().Receive(new(samples = Wave.Select(s => s * loudness).ToArray()));
     return Rms(samples);
   }
+
+  private static void Until(Func<bool> condition)
+  {
+    for (int i = 0; i < 200 && !condition(); i++)
+    {
+      Host.Do("frames 1");
+      Thread.Sleep(50);
+    }
+
+    Assert.True(condition());
+  }
+
+  private string StartWithTwitch(params string[] options)
+  {
+    var server = TwitchStandIn.Create(new[] { "--urls", "http://127.0.0.1:0" }.Concat(options).ToArray());
+    server.StartAsync().Wait();
+    Host.Start(_config, server.Urls.First());
+    Plugin.SetTwitchClientId("test-client");
+    return server.Urls.First();
+  }
+
+  private static JsonNode State(string url, string list, int index) => JsonNode.Parse(Http.GetStringAsync(url + "/state").Result)[list][index];
 
   [Fact]
   public void StartPatchesTheGameAndSavesSettings()
   {
     Assert.Contains(Harmony.GetPatchInfo(AccessTools.Method(typeof(MainMenu), "Start")).Postfixes, p => p.owner == Plugin.PluginGuid);
     Plugin.SetCannonLaunchCost(777);
-    Assert.Equal(777, new ConfigFile(Path.Combine(_config, Plugin.PluginGuid + ".cfg"), false).Bind("Cannon Launch", "Cost", 0).Value);
+    Assert.Equal(777, new BepInEx.Configuration.ConfigFile(Path.Combine(_config, Plugin.PluginGuid + ".cfg"), false).Bind("Cannon Launch", "Cost", 0).Value);
   }
 
   [Fact]
@@ -90,12 +111,12 @@ public class GameTests
   {
     Play("level Alice", "teammate Bob 0 0 5");
     Assert.True(Voice("Bob", 0.004f) < 0.2f * 0.004f * Rms(Wave));
-    foreach (var (sliderLevel, enabled, heard) in new[] { (0.8f, true, 0.5f), (0f, true, 0f), (0.8f, false, 0.8f) })
+    foreach (var (slider, enabled, level) in new[] { (0.8f, true, 0.5f), (0f, true, 0f), (0.8f, false, 0.8f) })
     {
-      AudioLevels.Levels["user-2"] = sliderLevel;
+      AudioLevels.Levels["user-2"] = slider;
       Plugin.SetProcessingEnabled(enabled);
       Host.Do("frames 1");
-      Assert.Equal(heard, Host.Find("Bob").GetComponent<CharacterVoiceHandler>().AudioLevel);
+      Assert.Equal(level, Host.Find("Bob").GetComponent<CharacterVoiceHandler>().AudioLevel);
     }
 
     Assert.Equal(0.3f * Rms(Wave), Voice("Bob", 0.3f), 5);
@@ -105,34 +126,32 @@ public class GameTests
   public void PushKnocksOverTheLookedAtTeammateWhoLandsOnceWithoutDamage()
   {
     Play("level Alice", "teammate Bob 0 0 1", "key G", "land Bob 10");
-    CharacterData bob = Host.Find("Bob").data;
-    Assert.Equal(1.1f, bob.fallSeconds);
-    Assert.Equal(400f, bob.lastForce.z);
-    Assert.Empty(bob.afflictions);
+    Assert.Equal((1.1f, 400f), (Data("Bob").fallSeconds, Data("Bob").lastForce.z));
+    Assert.Empty(Data("Bob").afflictions);
     Host.Do("land Bob 10");
-    Assert.True(bob.afflictions["Injury"] > 0f);
+    Assert.True(Data("Bob").afflictions["Injury"] > 0f);
   }
 
   [Fact]
   public void PushNeedsRangeASightLineAndTheCooldownAndUsesTheHostsForce()
   {
     Play("level Alice", "teammate Bob 0 0 3", "key G");
-    Assert.Equal(0f, Host.Find("Bob").data.fallSeconds);
+    Assert.Equal(0f, Data("Bob").fallSeconds);
     new GameObject("Wall", typeof(Collider)).transform.position = new Vector3(0f, 0f, 1.5f);
     Play("teammate Dan 0 0 2", "frames 40", "key G");
-    Assert.Equal(0f, Host.Find("Dan").data.fallSeconds);
+    Assert.Equal(0f, Data("Dan").fallSeconds);
     Play("level Alice host", "teammate Bob 0 0 1", "frames 40", "key G");
     Plugin.SetTeammatePushForce(650f);
-    Assert.Equal(650f, PhotonNetwork.CurrentRoom.CustomProperties["PTI_PUSH_FORCE"]);
+    Assert.Equal(650f, Photon.Pun.PhotonNetwork.CurrentRoom.CustomProperties["PTI_PUSH_FORCE"]);
     Host.Do("key G");
-    Assert.Equal(400f, Host.Find("Bob").data.lastForce.z);
+    Assert.Equal(400f, Data("Bob").lastForce.z);
     Play("frames 40", "key G");
-    Assert.Equal(650f, Host.Find("Bob").data.lastForce.z);
+    Assert.Equal(650f, Data("Bob").lastForce.z);
     Play("level Alice client 300", "teammate Bob 0 0 1", "frames 40");
     Assert.False(Plugin.CanEditTeammatePushForce);
     Plugin.SetTeammatePushForce(800f);
     Host.Do("key G");
-    Assert.Equal(300f, Host.Find("Bob").data.lastForce.z);
+    Assert.Equal(300f, Data("Bob").lastForce.z);
   }
 
   [Fact]
@@ -148,5 +167,46 @@ public class GameTests
     Assert.Contains("INJURY", GUI.Transcript);
     Plugin.DeveloperTools.RemoveTestBots();
     Assert.Empty(Object.FindObjectsOfType<DeveloperTestBotMarker>());
+  }
+
+  [Fact]
+  public void ConnectWaitsForApprovalSavesTheAccountAndRefreshesItsDeadToken()
+  {
+    string url = StartWithTwitch("--code-seconds", "3", "--token-seconds", "2");
+    Plugin.Twitch.Connect(true);
+    Until(() => Plugin.Twitch.Snapshot.Status.Contains("expired"));
+    Plugin.Twitch.Connect(false);
+    Thread.Sleep(1500);
+    Assert.Equal(TwitchConnectionState.WaitingForAuthorization, Plugin.Twitch.Snapshot.State);
+    Http.GetStringAsync(Plugin.Twitch.Snapshot.VerificationUri).Wait();
+    Until(() => Plugin.Twitch.Snapshot.IsConnected);
+    Assert.Equal("streamer", Plugin.Twitch.Snapshot.AccountName);
+    string tokenPath = Path.Combine(_config, "PeakTwitchIntegration.tokens");
+    Assert.DoesNotContain("access_token", File.ReadAllText(tokenPath));
+    Thread.Sleep(2500);
+    Host.Start(_config, url);
+    Until(() => Plugin.Twitch.Snapshot.IsConnected);
+    Plugin.Twitch.Disconnect(true);
+    Assert.False(File.Exists(tokenPath));
+  }
+
+  [Fact]
+  public void RewardFollowsTheCostAndRedemptionsLaunchOrAreRefunded()
+  {
+    string url = StartWithTwitch();
+    Play("level Alice", "teammate Bob 0 0 5", "teammate Dan 0 0 6", "teammate Dan 0 0 7", "teammate Carol 0 0 8");
+    Data("Carol").dead = true;
+    Plugin.Twitch.Connect(false);
+    Until(() => Plugin.Twitch.Snapshot.UserCode != null);
+    Http.GetStringAsync(Plugin.Twitch.Snapshot.VerificationUri).Wait();
+    Until(() => Plugin.Twitch.Snapshot.IsConnected);
+    Assert.Equal(500, (int)State(url, "rewards", 0)["cost"]);
+    Plugin.SetCannonLaunchCost(450);
+    Until(() => (int)State(url, "rewards", 0)["cost"] == 450);
+    foreach (string name in new[] { "Bob", "Nobody", "Dan", "Carol" })
+      Http.PostAsync($"{url}/redeem?user=viewer&input={name}", null).Wait();
+    Until(() => (string)State(url, "redemptions", 3)["status"] != "UNFULFILLED");
+    Assert.Equal(new[] { "FULFILLED", "CANCELED", "CANCELED", "CANCELED" }, Enumerable.Range(0, 4).Select(i => (string)State(url, "redemptions", i)["status"]));
+    Assert.Equal((Plugin.CannonLaunchForce, 0f), (Data("Bob").lastForce.y, Data("Carol").lastForce.y));
   }
 }
