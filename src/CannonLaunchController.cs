@@ -68,43 +68,24 @@ namespace PeakTwitchIntegration
         {
             while (Plugin.Twitch.TryTakeRedemption(out CannonLaunchRedemption redemption))
             {
-                string refusal = FindTarget(redemption.PlayerName, out Character target);
+                string name = redemption.PlayerName;
+                Character[] matches = Character.AllCharacters.Where(c => !c.isBot && TeammatePushController.GetBestName(c) == name).ToArray();
+                string refusal =
+                    !Plugin.CannonLaunchEnabled || Character.localCharacter == null ? "Cannon Launch is disabled or no run is in progress" :
+                    matches.Length > 1 ? $"'{name}' matches several players" :
+                    matches.Length == 0 ? $"no player is named '{name}'" :
+                    matches[0].data.dead ? name + " is dead" :
+                    matches[0].data.passedOut || matches[0].data.fullyPassedOut ? name + " is passed out" : null;
                 if (refusal == null)
                 {
-                    Launch(target);
+                    Launch(matches[0]);
                 }
 
                 Plugin.Twitch.CompleteRedemption(
                     redemption,
                     refusal == null,
-                    refusal == null
-                        ? $"{redemption.Viewer} launched {redemption.PlayerName} (FULFILLED)"
-                        : $"{redemption.Viewer}: {refusal}; points refunded (CANCELED)");
+                    refusal == null ? $"{redemption.Viewer} launched {name} (FULFILLED)" : $"{redemption.Viewer}: {refusal}; points refunded (CANCELED)");
             }
-        }
-
-        private static string FindTarget(string playerName, out Character target)
-        {
-            List<Character> matches = Character.AllCharacters
-                .Where(character => !character.isBot && TeammatePushController.GetBestName(character) == playerName)
-                .ToList();
-            target = matches.FirstOrDefault();
-            if (!Plugin.CannonLaunchEnabled || Character.localCharacter == null)
-            {
-                return "Cannon Launch is disabled or no run is in progress";
-            }
-
-            if (string.IsNullOrWhiteSpace(playerName) || matches.Count != 1)
-            {
-                return matches.Count > 1 ? $"'{playerName}' matches several players" : $"no player is named '{playerName}'";
-            }
-
-            if (target.data.dead)
-            {
-                return playerName + " is dead";
-            }
-
-            return target.data.passedOut || target.data.fullyPassedOut ? playerName + " is passed out" : null;
         }
 
         private static void Launch(Character target)

@@ -91,7 +91,7 @@ public class Component : Object
   public GameObject gameObject { get; internal set; }
   public Transform transform => gameObject.transform;
   public T GetComponent<T>() => gameObject.GetComponent<T>();
-  public T GetComponentInParent<T>() => GetComponent<T>() ?? (transform.parent == null ? default : transform.parent.GetComponentInParent<T>());
+  public T GetComponentInParent<T>() => GetComponent<T>();
   internal virtual Component Clone() => (Component)MemberwiseClone();
 }
 

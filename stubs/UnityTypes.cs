@@ -46,16 +46,14 @@ public struct Rect
 
 public struct Color
 {
-  public float r, g, b, a;
-  public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-  public static Color white => new Color(1f, 1f, 1f, 1f);
+  public Color(float r, float g, float b, float a) { }
+  public static Color white => default;
 }
 
 public struct Color32
 {
-  public byte r, g, b, a;
-  public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-  public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+  public Color32(byte r, byte g, byte b, byte a) { }
+  public static implicit operator Color(Color32 c) => default;
 }
 
 public static class Mathf

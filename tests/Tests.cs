@@ -11,8 +11,6 @@ using Xunit;
 using Button = UnityEngine.UI.Button;
 using Object = UnityEngine.Object;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class Tests
 {
   private static readonly HttpClient Http = new();

@@ -97,10 +97,7 @@ internal sealed class TwitchClient
             return;
         }
 
-        lock (_gate)
-        {
-            _cannonRewardStatus = "Connect to Twitch before syncing the reward.";
-        }
+        Locked(() => _cannonRewardStatus = "Connect to Twitch before syncing the reward.");
     }
 
     internal bool TryTakeRedemption(out CannonLaunchRedemption redemption) => _redemptions.TryDequeue(out redemption);
@@ -108,10 +105,7 @@ internal sealed class TwitchClient
     internal void CompleteRedemption(CannonLaunchRedemption redemption, bool fulfilled, string outcome)
     {
         Plugin.Log.LogInfo("Cannon Launch: " + outcome);
-        lock (_gate)
-        {
-            _lastRedemption = outcome;
-        }
+        Locked(() => _lastRedemption = outcome);
 
         Task.Run(() => SendApiAsync(
             "PATCH",
@@ -140,10 +134,7 @@ internal sealed class TwitchClient
 
             JToken user = (await SendApiAsync("GET", "/users", null))["data"][0];
             _broadcasterId = (string)user["id"];
-            lock (_gate)
-            {
-                _accountName = (string)user["display_name"];
-            }
+            Locked(() => _accountName = (string)user["display_name"]);
 
             await SynchronizeCannonRewardAsync();
             await ListenAsync(cancellation);
@@ -171,15 +162,12 @@ internal sealed class TwitchClient
     }
 
     private async Task<bool> RefreshAsync() =>
-        (await PostFormAsync("client_id", _clientId, "grant_type", "refresh_token", "refresh_token", _refreshToken)).Ok;
+        (await PostFormAsync("/oauth2/token", "client_id", _clientId, "grant_type", "refresh_token", "refresh_token", _refreshToken))["access_token"] != null;
 
     private async Task AuthorizeAsync(CancellationToken cancellation)
     {
         SetState(cancellation, TwitchConnectionState.RequestingAuthorization, "Requesting a Twitch activation code...");
-        using HttpResponseMessage response = await _http.PostAsync(
-            Plugin.TwitchAuthUrl + "/oauth2/device",
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["client_id"] = _clientId, ["scopes"] = Scopes }));
-        JObject device = JObject.Parse(await response.Content.ReadAsStringAsync());
+        JObject device = await PostFormAsync("/oauth2/device", "client_id", _clientId, "scopes", Scopes);
         lock (_gate)
         {
             _userCode = (string)device["user_code"] ?? throw new InvalidOperationException((string)device["message"]);
@@ -190,18 +178,16 @@ internal sealed class TwitchClient
         while (true)
         {
             await Task.Delay(TimeSpan.FromSeconds((double)device["interval"]), cancellation);
-            (bool approved, string message) = await PostFormAsync(
+            JObject answer = await PostFormAsync(
+                "/oauth2/token",
                 "client_id", _clientId,
                 "scopes", Scopes,
                 "device_code", (string)device["device_code"],
                 "grant_type", "urn:ietf:params:oauth:grant-type:device_code");
-            if (approved)
+            string message = (string)answer["message"];
+            if (answer["access_token"] != null)
             {
-                lock (_gate)
-                {
-                    _userCode = _verificationUri = null;
-                }
-
+                Locked(() => _userCode = _verificationUri = null);
                 return;
             }
 
@@ -212,7 +198,8 @@ internal sealed class TwitchClient
         }
     }
 
-    private async Task<(bool Ok, string Message)> PostFormAsync(params string[] pairs)
+    /// <summary>Posts a form to the auth server; tokens in the answer are kept and saved encrypted.</summary>
+    private async Task<JObject> PostFormAsync(string path, params string[] pairs)
     {
         var form = new Dictionary<string, string>();
         for (int i = 0; i < pairs.Length; i += 2)
@@ -220,19 +207,18 @@ internal sealed class TwitchClient
             form[pairs[i]] = pairs[i + 1];
         }
 
-        using HttpResponseMessage response = await _http.PostAsync(Plugin.TwitchAuthUrl + "/oauth2/token", new FormUrlEncodedContent(form));
+        using HttpResponseMessage response = await _http.PostAsync(Plugin.TwitchAuthUrl + path, new FormUrlEncodedContent(form));
         JObject answer = JObject.Parse(await response.Content.ReadAsStringAsync());
-        if (!response.IsSuccessStatusCode)
+        if (answer["access_token"] != null)
         {
-            return (false, (string)answer["message"]);
+            _accessToken = (string)answer["access_token"];
+            _refreshToken = (string)answer["refresh_token"];
+            answer["client_id"] = _clientId;
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllBytes(TokenPath, ProtectedData.Protect(Encoding.UTF8.GetBytes(answer.ToString()), null, DataProtectionScope.CurrentUser));
         }
 
-        _accessToken = (string)answer["access_token"];
-        _refreshToken = (string)answer["refresh_token"];
-        answer["client_id"] = _clientId;
-        Directory.CreateDirectory(Paths.ConfigPath);
-        File.WriteAllBytes(TokenPath, ProtectedData.Protect(Encoding.UTF8.GetBytes(answer.ToString()), null, DataProtectionScope.CurrentUser));
-        return (true, null);
+        return answer;
     }
 
     private JObject LoadTokens()
@@ -296,10 +282,7 @@ internal sealed class TwitchClient
             status = "Reward sync failed: " + exception.Message;
         }
 
-        lock (_gate)
-        {
-            _cannonRewardStatus = status;
-        }
+        Locked(() => _cannonRewardStatus = status);
     }
 
     private async Task ListenAsync(CancellationToken cancellation)
@@ -379,10 +362,7 @@ internal sealed class TwitchClient
         string viewer = (string)redemption["user_name"];
         string title = (string)redemption["reward"]["title"];
         string input = ((string)redemption["user_input"] ?? string.Empty).Trim();
-        lock (_gate)
-        {
-            _lastRedemption = $"{viewer} redeemed '{title}': {input}";
-        }
+        Locked(() => _lastRedemption = $"{viewer} redeemed '{title}': {input}");
 
         if (title == CannonRewardTitle)
         {
@@ -393,6 +373,14 @@ internal sealed class TwitchClient
                 RewardId = (string)redemption["reward"]["id"],
                 RedemptionId = (string)redemption["id"]
             });
+        }
+    }
+
+    private void Locked(Action change)
+    {
+        lock (_gate)
+        {
+            change();
         }
     }
 

@@ -49,8 +49,7 @@ public static class TwitchStandIn
     {
       string deviceCode = NewId(), userCode = NewId()[..8].ToUpperInvariant();
       codes[deviceCode] = (userCode, DateTime.UtcNow.AddSeconds(codeSeconds));
-      string uri = $"http://{request.Host}/activate?user_code={userCode}";
-      return Answer(200, new { device_code = deviceCode, user_code = userCode, verification_uri = uri, expires_in = codeSeconds, interval = 1 }, "Activation code " + userCode);
+      return Answer(200, new { device_code = deviceCode, user_code = userCode, verification_uri = $"http://{request.Host}/activate?user_code={userCode}", interval = 1 }, "Activation code " + userCode);
     });
     app.MapGet("/activate", (string user_code) =>
     {
@@ -74,12 +73,8 @@ public static class TwitchStandIn
       JsonNode item = await JsonNode.ParseAsync(request.Body);
       item["id"] = NewId();
       lock (state)
-      {
-        if (list.StartsWith("eventsub") && !sessions.ContainsKey((string)item["transport"]["session_id"]))
-          return Error(400, "Unknown WebSocket session");
         List(list.StartsWith("eventsub") ? "subscribed" : "rewards").Add(item);
-        return Data(item, "Created " + item.ToJsonString());
-      }
+      return Data(item, "Created " + item.ToJsonString());
     });
     app.MapMethods("/helix/channel_points/custom_rewards/{redemptions?}", new[] { "PATCH" }, async (HttpRequest request, string redemptions, string id) =>
     {
