@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
@@ -22,8 +21,6 @@ public static class Host
 
   public static void Main(string[] args)
   {
-    // The browser: pages on this machine are opened for real.
-    Application.UrlOpened += url => Console.WriteLine(new Uri(url).IsLoopback ? new HttpClient().GetStringAsync(url).Result : string.Empty);
     Start(Path.Combine("BepInEx", "config"), args.ElementAtOrDefault(1));
     for (string line; (line = Console.ReadLine()) != null && line != "quit";)
     {
@@ -95,7 +92,7 @@ public static class Host
         break;
       case "voice":
         float[] samples = null;
-        for (int frame = 0; frame < (words.Length > 3 ? Number(3) : 50); frame++)
+        for (int frame = 0; frame < 50; frame++)
           Find(words[1]).GetComponent<Speaker>().Receive(new FrameOut<float>(samples = Enumerable.Range(0, 480).Select(i => Number(2) * MathF.Sin(i * 0.13f)).ToArray()));
         Console.WriteLine($"Voice from {words[1]} comes out at {MathF.Sqrt(samples.Average(s => s * s)):0.000} rms.");
         break;
@@ -119,7 +116,7 @@ public static class Host
     var owner = new Player(name, Character.AllCharacters.Count + 1);
     var gameObject = new GameObject(name, typeof(PhotonView), typeof(Character), typeof(CharacterMovement), typeof(Collider), typeof(Speaker), typeof(CharacterVoiceHandler));
     gameObject.GetComponent<PhotonView>().Owner = owner;
-    gameObject.GetComponent<PhotonView>().ViewID = owner.ActorNumber * 1000 + 1;
+    gameObject.GetComponent<PhotonView>().ViewID = owner.ActorNumber;
     gameObject.transform.position = position;
     gameObject.GetComponent<Character>().characterName = name;
     return gameObject.GetComponent<Character>();

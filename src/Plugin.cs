@@ -67,9 +67,6 @@ namespace PeakTwitchIntegration
             _twitchEventSubUrl = Config.Bind("Twitch", "EventSub URL", "wss://eventsub.wss.twitch.tv/ws");
             _processingEnabled = Config.Bind("Voice Balance", "Enabled", true);
             _equalizedVolumePercent = Config.Bind("Voice Balance", "Shared Output Percent", 100f);
-            ConfigEntry<bool> autoLevel = Config.Bind("Voice Balance", "Auto Level", true);
-            ConfigEntry<bool> ignoreNonZeroSliders = Config.Bind("Voice Balance", "Ignore Non Zero Sliders", true);
-            ConfigEntry<bool> respectMute = Config.Bind("Voice Balance", "Respect Mute", true);
             _cannonLaunchEnabled = Config.Bind("Cannon Launch", "Enabled", true);
             _cannonLaunchCost = Config.Bind("Cannon Launch", "Cost", 500);
             _cannonLaunchForce = Config.Bind("Cannon Launch", "Force", 1500f);
@@ -84,9 +81,9 @@ namespace PeakTwitchIntegration
             Runtime = new VoiceBalanceRuntime
             {
                 Enabled = ProcessingEnabled,
-                AutoLevel = autoLevel.Value,
-                IgnoreNonZeroSliders = ignoreNonZeroSliders.Value,
-                RespectMute = respectMute.Value,
+                AutoLevel = Config.Bind("Voice Balance", "Auto Level", true).Value,
+                IgnoreNonZeroSliders = Config.Bind("Voice Balance", "Ignore Non Zero Sliders", true).Value,
+                RespectMute = Config.Bind("Voice Balance", "Respect Mute", true).Value,
                 OutputLevel = EqualizedVolumePercent / 100f
             };
 

@@ -97,7 +97,7 @@ internal sealed class TwitchClient
             return;
         }
 
-        Locked(() => _cannonRewardStatus = "Connect to Twitch before syncing the reward.");
+        _cannonRewardStatus = "Connect to Twitch before syncing the reward.";
     }
 
     internal bool TryTakeRedemption(out CannonLaunchRedemption redemption) => _redemptions.TryDequeue(out redemption);
@@ -105,8 +105,7 @@ internal sealed class TwitchClient
     internal void CompleteRedemption(CannonLaunchRedemption redemption, bool fulfilled, string outcome)
     {
         Plugin.Log.LogInfo("Cannon Launch: " + outcome);
-        Locked(() => _lastRedemption = outcome);
-
+        _lastRedemption = outcome;
         Task.Run(() => SendApiAsync(
             "PATCH",
             $"/channel_points/custom_rewards/redemptions?broadcaster_id={_broadcasterId}&reward_id={redemption.RewardId}&id={redemption.RedemptionId}",
@@ -134,7 +133,7 @@ internal sealed class TwitchClient
 
             JToken user = (await SendApiAsync("GET", "/users", null))["data"][0];
             _broadcasterId = (string)user["id"];
-            Locked(() => _accountName = (string)user["display_name"]);
+            _accountName = (string)user["display_name"];
 
             await SynchronizeCannonRewardAsync();
             await ListenAsync(cancellation);
@@ -187,7 +186,7 @@ internal sealed class TwitchClient
             string message = (string)answer["message"];
             if (answer["access_token"] != null)
             {
-                Locked(() => _userCode = _verificationUri = null);
+                _userCode = _verificationUri = null;
                 return;
             }
 
@@ -282,7 +281,7 @@ internal sealed class TwitchClient
             status = "Reward sync failed: " + exception.Message;
         }
 
-        Locked(() => _cannonRewardStatus = status);
+        _cannonRewardStatus = status;
     }
 
     private async Task ListenAsync(CancellationToken cancellation)
@@ -362,7 +361,7 @@ internal sealed class TwitchClient
         string viewer = (string)redemption["user_name"];
         string title = (string)redemption["reward"]["title"];
         string input = ((string)redemption["user_input"] ?? string.Empty).Trim();
-        Locked(() => _lastRedemption = $"{viewer} redeemed '{title}': {input}");
+        _lastRedemption = $"{viewer} redeemed '{title}': {input}";
 
         if (title == CannonRewardTitle)
         {
@@ -373,14 +372,6 @@ internal sealed class TwitchClient
                 RewardId = (string)redemption["reward"]["id"],
                 RedemptionId = (string)redemption["id"]
             });
-        }
-    }
-
-    private void Locked(Action change)
-    {
-        lock (_gate)
-        {
-            change();
         }
     }
 

@@ -24,16 +24,9 @@ internal static class VoiceProcessorRegistry
 {
     private static readonly ConcurrentDictionary<Speaker, VoiceProcessor> Processors = new();
 
-    internal static VoiceProcessor GetOrCreate(Speaker speaker) =>
-        speaker is null ? null : Processors.GetOrAdd(speaker, _ => new VoiceProcessor());
+    internal static VoiceProcessor GetOrCreate(Speaker speaker) => Processors.GetOrAdd(speaker, _ => new VoiceProcessor());
 
-    internal static void Remove(Speaker speaker)
-    {
-        if (speaker is not null)
-        {
-            Processors.TryRemove(speaker, out _);
-        }
-    }
+    internal static void Remove(Speaker speaker) => Processors.TryRemove(speaker, out _);
 }
 
 /// <summary>Noise suppression, then leveling to a common loudness, then the shared output level.</summary>
