@@ -41,7 +41,7 @@ public class Character : MonoBehaviour
   public void RPCA_AddForceToBodyPart(BodypartType bodypart, Vector3 position, Vector3 force)
   {
     data.lastForce = force;
-    Console.WriteLine($"{characterName} receives force {force} ({force.magnitude:0}).");
+    Console.WriteLine($"{characterName} is pushed with force {force}.");
   }
 }
 

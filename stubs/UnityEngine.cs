@@ -196,8 +196,7 @@ public struct Vector3
   public static Vector3 up => new Vector3(0f, 1f, 0f);
   public static Vector3 forward => new Vector3(0f, 0f, 1f);
   public float sqrMagnitude => Dot(this, this);
-  public float magnitude => (float)Math.Sqrt(sqrMagnitude);
-  public Vector3 normalized => magnitude > 1e-5f ? this * (1f / magnitude) : zero;
+  public Vector3 normalized => sqrMagnitude > 0f ? this * (1f / (float)Math.Sqrt(sqrMagnitude)) : zero;
   public void Normalize() => this = normalized;
   public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
   public static Vector3 operator -(Vector3 a, Vector3 b) => a + b * -1f;

@@ -10,8 +10,6 @@ internal sealed class DeveloperTestBotMarker : MonoBehaviour
 
 internal sealed class DeveloperToolsController : MonoBehaviour
 {
-    private const string InjuryAffliction = "Injury";
-
     private Character _testBot;
 
     internal bool CanUseDeveloperTools => Character.localCharacter != null;
@@ -41,7 +39,7 @@ internal sealed class DeveloperToolsController : MonoBehaviour
         _testBot = bot.GetComponent<Character>();
         _testBot.characterName = "TestBot";
         _testBot.isBot = true;
-        Status = $"Spawned a test bot one metre in front of you at {bot.transform.position}.";
+        Status = "Spawned a test bot one metre in front of you.";
         Plugin.Log.LogInfo(Status);
     }
 
@@ -74,9 +72,9 @@ internal sealed class DeveloperToolsController : MonoBehaviour
         }
 
         CharacterData data = _testBot.data;
-        data.afflictions.TryGetValue(InjuryAffliction, out float injury);
+        data.afflictions.TryGetValue("Injury", out float injury);
         string afflictions = string.Join(", ", data.afflictions
-            .Where(affliction => affliction.Key != InjuryAffliction && affliction.Value > 0f)
+            .Where(affliction => affliction.Key != "Injury" && affliction.Value > 0f)
             .Select(affliction => $"{affliction.Key} {affliction.Value:P0}"));
         GUI.Label(
             new Rect(20f, Screen.height - 60f, 520f, 28f),

@@ -261,20 +261,15 @@ internal sealed class TwitchClient
             var wanted = new JObject { ["cost"] = Plugin.CannonLaunchCost, ["is_enabled"] = Plugin.CannonLaunchEnabled };
             JToken reward = (await SendApiAsync("GET", rewards + "&only_manageable_rewards=true", null))["data"]
                 .FirstOrDefault(candidate => (string)candidate["title"] == CannonRewardTitle);
-            status = reward == null ? "Created" : (int)reward["cost"] != Plugin.CannonLaunchCost || (bool)reward["is_enabled"] != Plugin.CannonLaunchEnabled ? "Updated" : "Checked";
             if (reward == null)
             {
                 wanted["title"] = CannonRewardTitle;
                 wanted["prompt"] = "Enter the exact PEAK player name to launch.";
                 wanted["is_user_input_required"] = true;
-                await SendApiAsync("POST", rewards, wanted);
-            }
-            else if (status == "Updated")
-            {
-                await SendApiAsync("PATCH", rewards + "&id=" + reward["id"], wanted);
             }
 
-            status += $" the '{CannonRewardTitle}' reward: {wanted["cost"]} points, {((bool)wanted["is_enabled"] ? "enabled" : "disabled")}.";
+            await SendApiAsync(reward == null ? "POST" : "PATCH", reward == null ? rewards : rewards + "&id=" + reward["id"], wanted);
+            status = $"{(reward == null ? "Created" : "Synced")} the '{CannonRewardTitle}' reward: {wanted["cost"]} points, {(Plugin.CannonLaunchEnabled ? "enabled" : "disabled")}.";
         }
         catch (Exception exception)
         {
