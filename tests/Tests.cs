@@ -45,11 +45,18 @@ public class Tests
 
   private string StartWithTwitch(params string[] options)
   {
-    var server = TwitchStandIn.Create(new[] { "--urls", "http://127.0.0.1:0" }.Concat(options).ToArray());
+    var server = TwitchStandIn.Create(options.Append("--urls=http://127.0.0.1:0").ToArray());
     server.StartAsync().Wait();
     Host.Start(_config, server.Urls.First());
     Plugin.SetTwitchClientId("test-client");
     return server.Urls.First();
+  }
+
+  private static void Approve()
+  {
+    Until(() => Plugin.Twitch.Snapshot.State == TwitchConnectionState.WaitingForAuthorization);
+    Http.GetStringAsync(Plugin.Twitch.Snapshot.VerificationUri).Wait();
+    Until(() => Plugin.Twitch.Snapshot.IsConnected);
   }
 
   private static JsonNode State(string url, string list, int index) => JsonNode.Parse(Http.GetStringAsync(url + "/state").Result)[list][index];
@@ -175,9 +182,7 @@ public class Tests
     Until(() => Plugin.Twitch.Snapshot.Status.Contains("expired"));
     Plugin.Twitch.Connect(false);
     Thread.Sleep(1500);
-    Assert.Equal(TwitchConnectionState.WaitingForAuthorization, Plugin.Twitch.Snapshot.State);
-    Http.GetStringAsync(Plugin.Twitch.Snapshot.VerificationUri).Wait();
-    Until(() => Plugin.Twitch.Snapshot.IsConnected);
+    Approve();
     Assert.Equal("streamer", Plugin.Twitch.Snapshot.AccountName);
     string tokenPath = Path.Combine(_config, "PeakTwitchIntegration.tokens");
     Assert.DoesNotContain("access_token", File.ReadAllText(tokenPath));
@@ -195,9 +200,7 @@ public class Tests
     Play("level Alice", "teammate Bob 0 0 5", "teammate Dan 0 0 6", "teammate Dan 0 0 7", "teammate Carol 0 0 8");
     Data("Carol").dead = true;
     Plugin.Twitch.Connect(false);
-    Until(() => Plugin.Twitch.Snapshot.UserCode != null);
-    Http.GetStringAsync(Plugin.Twitch.Snapshot.VerificationUri).Wait();
-    Until(() => Plugin.Twitch.Snapshot.IsConnected);
+    Approve();
     Assert.Equal(500, (int)State(url, "rewards", 0)["cost"]);
     Plugin.SetCannonLaunchCost(450);
     Until(() => (int)State(url, "rewards", 0)["cost"] == 450);
