@@ -38,8 +38,8 @@ namespace PeakTwitchIntegration
         internal static DeveloperToolsController DeveloperTools { get; private set; }
 
         internal static string TwitchClientId => _twitchClientId.Value;
-        internal static string TwitchAuthUrl => _twitchAuthUrl.Value.TrimEnd('/');
-        internal static string TwitchApiUrl => _twitchApiUrl.Value.TrimEnd('/');
+        internal static string TwitchAuthUrl => _twitchAuthUrl.Value;
+        internal static string TwitchApiUrl => _twitchApiUrl.Value;
         internal static string TwitchEventSubUrl => _twitchEventSubUrl.Value;
         internal static bool ProcessingEnabled => _processingEnabled.Value;
         internal static float EqualizedVolumePercent => _equalizedVolumePercent.Value;

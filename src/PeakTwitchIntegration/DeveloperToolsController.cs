@@ -14,9 +14,7 @@ internal sealed class DeveloperToolsController : MonoBehaviour
 
     internal bool CanUseDeveloperTools => Character.localCharacter != null;
 
-    internal string AccessStatus => CanUseDeveloperTools
-        ? "Available: your character is in a level."
-        : "Unavailable: enter a level with your character first.";
+    internal string AccessStatus => CanUseDeveloperTools ? "Available in this level." : "Enter a level with your character first.";
 
     internal int ActiveDummyCount => _testBot != null ? 1 : 0;
 

@@ -28,15 +28,10 @@ internal sealed class TwitchClient
     private CancellationTokenSource _session;
     private TwitchConnectionState _state;
     private string _status = "Not connected.";
-    private string _accountName;
-    private string _userCode;
-    private string _verificationUri;
+    private string _accountName, _userCode, _verificationUri;
     private string _lastRedemption = "none";
     private string _cannonRewardStatus = "The reward syncs once you are connected.";
-    private string _clientId;
-    private string _accessToken;
-    private string _refreshToken;
-    private string _broadcasterId;
+    private string _clientId, _accessToken, _refreshToken, _broadcasterId;
 
     internal TwitchConnectionSnapshot Snapshot
     {
