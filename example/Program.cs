@@ -76,9 +76,7 @@ public static class Host
         BuildPauseMenu();
         break;
       case "button":
-        Button button = Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.gameObject.name == words[1] && b.gameObject.activeInHierarchy);
-        Console.WriteLine(button == null ? "No such button is shown." : "Clicked " + words[1]);
-        button?.onClick.Invoke();
+        Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.gameObject.name == words[1] && b.gameObject.activeInHierarchy)?.onClick.Invoke();
         break;
       case "click":
       case "set":

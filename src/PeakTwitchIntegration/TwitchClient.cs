@@ -104,8 +104,7 @@ internal sealed class TwitchClient
         Task.Run(() => SendApiAsync(
             "PATCH",
             $"/channel_points/custom_rewards/redemptions?broadcaster_id={_broadcasterId}&reward_id={redemption.RewardId}&id={redemption.RedemptionId}",
-            new JObject { ["status"] = fulfilled ? "FULFILLED" : "CANCELED" }))
-            .ContinueWith(task => Plugin.Log.LogWarning(task.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
+            new JObject { ["status"] = fulfilled ? "FULFILLED" : "CANCELED" }));
     }
 
     private async Task RunAsync(bool newAuthorization, CancellationTokenSource session)
@@ -129,7 +128,6 @@ internal sealed class TwitchClient
             JToken user = (await SendApiAsync("GET", "/users", null))["data"][0];
             _broadcasterId = (string)user["id"];
             _accountName = (string)user["display_name"];
-
             await SynchronizeCannonRewardAsync();
             await ListenAsync(cancellation);
         }
@@ -328,7 +326,6 @@ internal sealed class TwitchClient
         }
     }
 
-    /// <summary>Silence longer than the keepalive timeout means a dead link.</summary>
     private static async Task<JObject> ReceiveAsync(ClientWebSocket socket, double keepaliveSeconds, CancellationToken cancellation)
     {
         using var silence = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
