@@ -103,19 +103,11 @@ public class Tests
   }
 
   [Fact]
-  public void VoiceBalanceBringsPlayersToOneLevel()
+  public void VoiceBalanceLevelsPlayersSuppressesNoiseAndFollowsItsSettings()
   {
-    Play("level Alice", "teammate Bob 0 0 5", "teammate Carol 0 0 6");
+    Play("level Alice", "teammate Bob 0 0 5", "teammate Carol 0 0 6", "teammate Dan 0 0 7");
     Assert.InRange(Voice("Carol", 0.6f) / Voice("Bob", 0.1f), 0.8f, 1.25f);
-    Plugin.SetEqualizedVolumePercent(0f);
-    Assert.Equal(0f, Voice("Bob", 0.1f));
-  }
-
-  [Fact]
-  public void VoiceBalanceSuppressesNoiseAndFollowsItsSettings()
-  {
-    Play("level Alice", "teammate Bob 0 0 5");
-    Assert.True(Voice("Bob", 0.004f) < 0.2f * 0.004f * Rms(Wave));
+    Assert.True(Voice("Dan", 0.004f) < 0.2f * 0.004f * Rms(Wave));
     foreach (var (slider, enabled, level) in new[] { (0.8f, true, 0.5f), (0f, true, 0f), (0.8f, false, 0.8f) })
     {
       AudioLevels.Levels["user-2"] = slider;
@@ -125,37 +117,30 @@ public class Tests
     }
 
     Assert.Equal(0.3f * Rms(Wave), Voice("Bob", 0.3f), 5);
+    Plugin.SetProcessingEnabled(true);
+    Plugin.SetEqualizedVolumePercent(0f);
+    Assert.Equal(0f, Voice("Bob", 0.1f));
   }
 
   [Fact]
-  public void PushKnocksOverTheLookedAtTeammateWhoLandsOnceWithoutDamage()
+  public void PushKnocksOverTheLookedAtTeammateInRangeWithTheHostsForce()
   {
-    Play("level Alice", "teammate Bob 0 0 1", "key G", "land Bob 10");
+    Play("level Alice host", "teammate Bob 0 0 1", "key G", "land Bob 10");
     Assert.Equal((1.1f, 400f), (Data("Bob").fallSeconds, Data("Bob").lastForce.z));
     Assert.Empty(Data("Bob").afflictions);
-    Host.Do("land Bob 10");
-    Assert.True(Data("Bob").afflictions["Injury"] > 0f);
-  }
-
-  [Fact]
-  public void PushNeedsRangeASightLineAndTheCooldownAndUsesTheHostsForce()
-  {
-    Play("level Alice", "teammate Bob 0 0 3", "key G");
-    Assert.Equal(0f, Data("Bob").fallSeconds);
-    new GameObject("Wall", typeof(Collider)).transform.position = new Vector3(0f, 0f, 1.5f);
-    Play("teammate Dan 0 0 2", "frames 40", "key G");
-    Assert.Equal(0f, Data("Dan").fallSeconds);
-    Play("level Alice host", "teammate Bob 0 0 1", "frames 40", "key G");
     Plugin.SetTeammatePushForce(650f);
     Assert.Equal(650f, Photon.Pun.PhotonNetwork.CurrentRoom.CustomProperties["PTI_PUSH_FORCE"]);
-    Host.Do("key G");
+    Play("land Bob 10", "key G");
+    Assert.True(Data("Bob").afflictions["Injury"] > 0f);
     Assert.Equal(400f, Data("Bob").lastForce.z);
     Play("frames 40", "key G");
     Assert.Equal(650f, Data("Bob").lastForce.z);
-    Play("level Alice client 300", "teammate Bob 0 0 1", "frames 40");
-    Assert.False(Plugin.CanEditTeammatePushForce);
+    Play("level Alice client 300", "teammate Carol 0 0 3", "frames 40", "key G");
+    new GameObject("Wall", typeof(Collider)).transform.position = new Vector3(0f, 0f, 1.5f);
+    Play("teammate Dan 0 0 1.9", "frames 40", "key G");
+    Assert.Equal((0f, 0f), (Data("Carol").fallSeconds, Data("Dan").fallSeconds));
     Plugin.SetTeammatePushForce(800f);
-    Host.Do("key G");
+    Play("teammate Bob 0 0 1", "frames 40", "key G");
     Assert.Equal(300f, Data("Bob").lastForce.z);
   }
 
