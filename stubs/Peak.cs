@@ -6,7 +6,7 @@ using Photon.Pun;
 using UnityEngine;
 using UnityEngine.UI;
 
-public enum BodypartType { Hip, Torso }
+public enum BodypartType { Torso }
 public class CharacterRefs { public PhotonView view; }
 public class LocalizedText : MonoBehaviour { }
 public class MainCamera : MonoBehaviour { public static MainCamera instance; private void Awake() => instance = this; }

@@ -7,9 +7,9 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine;
 
-public enum HideFlags { None, HideAndDontSave = 61 }
-public enum KeyCode { None, Escape }
-public enum QueryTriggerInteraction { UseGlobal, Ignore }
+public enum HideFlags { HideAndDontSave }
+public enum KeyCode { Escape }
+public enum QueryTriggerInteraction { Ignore }
 
 public class Object
 {
@@ -161,7 +161,7 @@ public struct RaycastHit { public Collider collider; public float distance; }
 
 public static class Physics
 {
-  public const int DefaultRaycastLayers = -5;
+  public const int DefaultRaycastLayers = 0;
 
   public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query) =>
     GameObject.All.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<Collider>()).Select(collider =>
@@ -172,11 +172,11 @@ public static class Physics
     }).Where(hit => hit.distance <= maxDistance).ToArray();
 }
 
-public enum TextureFormat { RGBA32 = 4 }
+public enum TextureFormat { RGBA32 }
 public enum FilterMode { Point, Bilinear }
-public enum TextureWrapMode { Repeat, Clamp }
-public enum FontStyle { Normal, Bold }
-public enum TextAnchor { MiddleCenter = 4 }
+public enum TextureWrapMode { Clamp }
+public enum FontStyle { Bold }
+public enum TextAnchor { MiddleCenter }
 public enum RenderMode { ScreenSpaceOverlay }
 public class RectOffset { public RectOffset(int left, int right, int top, int bottom) { } }
 public class Sprite : Object { public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite(); }
@@ -208,8 +208,8 @@ public struct Vector3
 
 public struct Rect
 {
-  public float x, y, width, height;
-  public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+  public float width, height;
+  public Rect(float x, float y, float width, float height) { this.width = width; this.height = height; }
 }
 
 public struct Color

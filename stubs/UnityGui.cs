@@ -79,7 +79,7 @@ namespace UnityEngine.UI
 
   public class CanvasScaler : Behaviour
   {
-    public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
+    public enum ScaleMode { ScaleWithScreenSize }
     public enum ScreenMatchMode { MatchWidthOrHeight }
     public ScaleMode uiScaleMode;
     public Vector2 referenceResolution;
@@ -89,7 +89,7 @@ namespace UnityEngine.UI
 
   public struct Navigation
   {
-    public enum Mode { None, Vertical = 2 }
+    public enum Mode { None, Vertical }
     public Mode mode;
     public Selectable selectOnUp, selectOnDown;
   }
@@ -125,7 +125,7 @@ namespace TMPro
 
 namespace UnityEngine.InputSystem
 {
-  public enum Key { None, E, F, G, H, Q, R, T, Escape, F8 }
+  public enum Key { G, F8, Escape }
 
   public sealed class Keyboard
   {
