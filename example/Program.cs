@@ -111,35 +111,32 @@ public static class Host
 
   private static Character AddCharacter(string name, Vector3 position)
   {
-    var owner = new Player(name, Character.AllCharacters.Count + 1);
-    var gameObject = new GameObject(name, typeof(PhotonView), typeof(Character), typeof(CharacterMovement), typeof(Collider), typeof(Speaker), typeof(CharacterVoiceHandler));
-    gameObject.GetComponent<PhotonView>().Owner = owner;
-    gameObject.GetComponent<PhotonView>().ViewID = owner.ActorNumber;
-    gameObject.transform.position = position;
-    gameObject.GetComponent<Character>().characterName = name;
-    return gameObject.GetComponent<Character>();
+    var character = new GameObject(name, typeof(PhotonView), typeof(Character), typeof(CharacterMovement), typeof(Collider), typeof(Speaker), typeof(CharacterVoiceHandler)).GetComponent<Character>();
+    character.photonView.Owner = new Player(name, character.photonView.ViewID = Character.AllCharacters.Count);
+    character.transform.position = position;
+    character.characterName = name;
+    return character;
   }
 
   private static void BuildPauseMenu()
   {
     var pauseMenu = new GameObject("PauseMenu", typeof(PauseMenuHandler));
-    var page = new GameObject("MainPage");
+    var page = new GameObject("MainPage", typeof(PauseMenuMainPage));
     page.transform.SetParent(pauseMenu.transform, false);
     Button[] buttons = new[] { "Resume", "Settings", "Lobby" }.Select(name =>
     {
-      var buttonObject = new GameObject(name + "Button", typeof(Button));
+      var button = new GameObject(name + "Button", typeof(Button)).GetComponent<Button>();
       var label = new GameObject("Label", typeof(TMP_Text), typeof(LocalizedText));
-      buttonObject.transform.SetParent(page.transform, false);
-      label.transform.SetParent(buttonObject.transform, false);
+      button.transform.SetParent(page.transform, false);
+      label.transform.SetParent(button.transform, false);
       label.GetComponent<TMP_Text>().text = name.ToUpperInvariant();
-      buttonObject.GetComponent<Button>().onClick.AddListener(() => Console.WriteLine("PEAK: " + name));
-      return buttonObject.GetComponent<Button>();
+      button.onClick.AddListener(() => Console.WriteLine("PEAK: " + name));
+      return button;
     }).ToArray();
     for (int i = 0; i < 3; i++)
       buttons[i].navigation = new Navigation { mode = Navigation.Mode.Vertical, selectOnUp = buttons.ElementAtOrDefault(i - 1), selectOnDown = buttons.ElementAtOrDefault(i + 1) };
     buttons[0].onClick.AddListener(() => pauseMenu.SetActive(false));
-    PauseMenuMainPage mainPage = page.AddComponent<PauseMenuMainPage>();
-    mainPage.resumeButton = buttons[0];
-    typeof(PauseMenuMainPage).GetField("m_settingsButton", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(mainPage, buttons[1]);
+    page.GetComponent<PauseMenuMainPage>().resumeButton = buttons[0];
+    typeof(PauseMenuMainPage).GetField("m_settingsButton", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page.GetComponent<PauseMenuMainPage>(), buttons[1]);
   }
 }

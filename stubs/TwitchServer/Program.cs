@@ -39,7 +39,7 @@ public static class TwitchStandIn
       string access = NewId(), refresh = NewId();
       tokens[access] = DateTime.UtcNow.AddSeconds(tokenSeconds);
       tokens["refresh:" + refresh] = DateTime.MaxValue;
-      return Answer(200, new { access_token = access, refresh_token = refresh, expires_in = tokenSeconds, token_type = "bearer" }, "Issued tokens.");
+      return Answer(200, new { access_token = access, refresh_token = refresh }, "Issued tokens.");
     }
 
     app.UseWebSockets();
@@ -65,7 +65,7 @@ public static class TwitchStandIn
         return Error(400, "invalid device code");
       return approved.ContainsKey(code.UserCode) && codes.TryRemove(deviceCode, out _) ? IssueTokens() : Error(400, "authorization_pending");
     });
-    app.MapGet("/oauth2/validate", (HttpRequest request) => Authorized(request) ? Answer(200, new { login = "streamer", user_id = "1001" }) : Error(401, "invalid access token"));
+    app.MapGet("/oauth2/validate", (HttpRequest request) => Authorized(request) ? Answer(200, new { login = "streamer" }) : Error(401, "invalid access token"));
     app.MapGet("/helix/users", () => Data(new JsonObject { ["id"] = "1001", ["login"] = "streamer", ["display_name"] = "streamer" }, null));
     app.MapGet("/helix/channel_points/custom_rewards", () => { lock (state) return Answer(200, new JsonObject { ["data"] = List("rewards").DeepClone() }); });
     app.MapPost("/helix/{**list}", async (HttpRequest request, string list) =>
