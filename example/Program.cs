@@ -56,7 +56,6 @@ public static class Host
     {
       case "menu":
         SceneManager.LoadScene("Title");
-        PhotonNetwork.CurrentRoom = null;
         new GameObject("MainMenu", typeof(MainMenu));
         break;
       case "level":

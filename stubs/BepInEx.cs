@@ -60,7 +60,7 @@ namespace BepInEx.Configuration
   public class ConfigFile
   {
     private readonly string _path;
-    private readonly Dictionary<(string Section, string Key), string> _values = new Dictionary<(string, string), string>();
+    private readonly Dictionary<(string Section, string Key), string> _values = new();
     private readonly List<Action> _bound = new();
 
     public ConfigFile(string configPath, bool saveOnInit)

@@ -56,7 +56,7 @@ public class CharacterMovement : MonoBehaviour
     float injury = Math.Max(0f, (fallHeight - 4f) * 0.04f);
     character.data.afflictions.TryGetValue("Injury", out float current);
     character.data.afflictions["Injury"] = Math.Min(1f, current + injury);
-    Console.WriteLine($"{character.characterName} lands after {fallHeight:0.#} m: injury +{injury:P0}.");
+    Console.WriteLine($"{character.characterName} lands from {fallHeight} m: injury +{injury:P0}.");
   }
 }
 

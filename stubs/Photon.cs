@@ -1,4 +1,4 @@
-// Stand-in for Photon PUN, Realtime and Voice: this process stands for every client, so RPCs and events arrive here.
+// Stand-in for Photon PUN, Realtime and Voice: this process stands for every client of the room.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +32,7 @@ namespace Photon.Realtime
 
     public bool SetCustomProperties(Hashtable properties)
     {
-      foreach (KeyValuePair<object, object> property in properties)
+      foreach (var property in properties)
         CustomProperties[property.Key] = property.Value;
       return true;
     }
@@ -55,11 +55,8 @@ namespace Photon.Pun
     public static readonly LoadBalancingClient NetworkingClient = new();
     public static bool InRoom => CurrentRoom != null;
 
-    public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions options, SendOptions sendOptions)
-    {
+    public static void RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions options, SendOptions sendOptions) =>
       NetworkingClient.EventReceived?.Invoke(new EventData { Code = eventCode, CustomData = eventContent });
-      return true;
-    }
   }
 
   public class PhotonView : MonoBehaviour

@@ -122,7 +122,7 @@ public class Transform : Component
 
 public class RectTransform : Transform { public Vector2 anchorMin, anchorMax, pivot, anchoredPosition, sizeDelta; }
 
-/// <summary>The host's frame: Start once, then Update, then OnGUI on active, enabled behaviours.</summary>
+/// <summary>The host's frame: Start once, then Update, then OnGUI.</summary>
 public static class PlayerLoop
 {
   public static void RunFrame()

@@ -40,7 +40,7 @@ public class Tests
       Thread.Sleep(50);
     }
 
-    Assert.True(condition());
+    Assert.True(condition(), Twitch.Status);
   }
 
   private string StartWithTwitch(params string[] options)
@@ -54,10 +54,12 @@ public class Tests
 
   private static void Approve()
   {
-    Until(() => Plugin.Twitch.Snapshot.State == TwitchConnectionState.WaitingForAuthorization);
-    Http.GetStringAsync(Plugin.Twitch.Snapshot.VerificationUri).Wait();
-    Until(() => Plugin.Twitch.Snapshot.IsConnected);
+    Until(() => Twitch.State == TwitchConnectionState.WaitingForAuthorization);
+    Http.GetStringAsync(Twitch.VerificationUri).Wait();
+    Until(() => Twitch.IsConnected);
   }
+
+  private static TwitchConnectionSnapshot Twitch => Plugin.Twitch.Snapshot;
 
   private static JsonNode State(string url, string list, int index) => JsonNode.Parse(Http.GetStringAsync(url + "/state").Result)[list][index];
 
@@ -66,7 +68,7 @@ public class Tests
   {
     Assert.Contains(Harmony.GetPatchInfo(AccessTools.Method(typeof(MainMenu), "Start")).Postfixes, p => p.owner == Plugin.PluginGuid);
     Plugin.SetCannonLaunchCost(777);
-    Assert.Equal(777, new BepInEx.Configuration.ConfigFile(Path.Combine(_config, Plugin.PluginGuid + ".cfg"), false).Bind("Cannon Launch", "Cost", 0).Value);
+    Assert.Contains("Cost = 777", File.ReadAllText(Path.Combine(_config, Plugin.PluginGuid + ".cfg")));
   }
 
   [Fact]
@@ -164,16 +166,16 @@ public class Tests
   {
     string url = StartWithTwitch("--code-seconds", "3", "--token-seconds", "2");
     Plugin.Twitch.Connect(true);
-    Until(() => Plugin.Twitch.Snapshot.Status.Contains("expired"));
+    Until(() => Twitch.Status.Contains("expired"));
     Plugin.Twitch.Connect(false);
     Thread.Sleep(1500);
     Approve();
-    Assert.Equal("streamer", Plugin.Twitch.Snapshot.AccountName);
+    Assert.Equal("streamer", Twitch.AccountName);
     string tokenPath = Path.Combine(_config, "PeakTwitchIntegration.tokens");
     Assert.DoesNotContain("access_token", File.ReadAllText(tokenPath));
     Thread.Sleep(2500);
     Host.Start(_config, url);
-    Until(() => Plugin.Twitch.Snapshot.IsConnected);
+    Until(() => Twitch.IsConnected);
     Plugin.Twitch.Disconnect(true);
     Assert.False(File.Exists(tokenPath));
   }

@@ -30,14 +30,11 @@ internal sealed class DeveloperToolsController : MonoBehaviour
 
         RemoveTestBots();
         Transform local = Character.localCharacter.transform;
-        Vector3 ahead = Vector3.ProjectOnPlane(local.forward, Vector3.up).normalized;
-        GameObject bot = new("PEAK Push Test Bot", typeof(Character), typeof(CharacterMovement), typeof(Collider), typeof(DeveloperTestBotMarker));
-        bot.transform.position = local.position + ahead;
-        bot.transform.forward = ahead * -1f;
-        _testBot = bot.GetComponent<Character>();
+        _testBot = new GameObject("PEAK Push Test Bot", typeof(Character), typeof(CharacterMovement), typeof(Collider), typeof(DeveloperTestBotMarker)).GetComponent<Character>();
+        _testBot.transform.position = local.position + Vector3.ProjectOnPlane(local.forward, Vector3.up).normalized;
         _testBot.characterName = "TestBot";
         _testBot.isBot = true;
-        Status = "Spawned a test bot one metre in front of you.";
+        Status = "Spawned a test bot one metre ahead.";
         Plugin.Log.LogInfo(Status);
     }
 

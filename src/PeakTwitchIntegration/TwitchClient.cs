@@ -30,7 +30,7 @@ internal sealed class TwitchClient
     private string _status = "Not connected.";
     private string _accountName, _userCode, _verificationUri;
     private string _lastRedemption = "none";
-    private string _cannonRewardStatus = "The reward syncs once you are connected.";
+    private string _cannonRewardStatus = "The reward syncs once connected.";
     private string _clientId, _accessToken, _refreshToken, _broadcasterId;
 
     internal TwitchConnectionSnapshot Snapshot
@@ -74,7 +74,7 @@ internal sealed class TwitchClient
             _session?.Cancel();
             _session = null;
             _state = TwitchConnectionState.Disconnected;
-            _status = forgetAccount ? "Disconnected; the saved account was forgotten." : "Disconnected from Twitch.";
+            _status = forgetAccount ? "Disconnected; saved account forgotten." : "Disconnected from Twitch.";
             _accountName = _userCode = _verificationUri = null;
         }
 
@@ -133,12 +133,13 @@ internal sealed class TwitchClient
         }
         catch (Exception exception)
         {
-            SetState(cancellation, TwitchConnectionState.Disconnected, "Twitch connection failed: " + exception.Message);
             lock (_gate)
             {
                 if (_session == session)
                 {
                     _session = null;
+                    _state = TwitchConnectionState.Disconnected;
+                    _status = "Twitch connection failed: " + exception.Message;
                     _userCode = _verificationUri = null;
                 }
             }
@@ -206,7 +207,6 @@ internal sealed class TwitchClient
             _accessToken = (string)answer["access_token"];
             _refreshToken = (string)answer["refresh_token"];
             answer["client_id"] = _clientId;
-            Directory.CreateDirectory(Paths.ConfigPath);
             File.WriteAllBytes(TokenPath, ProtectedData.Protect(Encoding.UTF8.GetBytes(answer.ToString()), null, DataProtectionScope.CurrentUser));
         }
 
@@ -317,8 +317,7 @@ internal sealed class TwitchClient
             }
             catch (Exception exception) when (!cancellation.IsCancellationRequested)
             {
-                SetState(cancellation, TwitchConnectionState.Reconnecting, "Lost the Twitch EventSub link; reconnecting...");
-                Plugin.Log.LogWarning("Twitch EventSub link lost: " + exception.Message);
+                SetState(cancellation, TwitchConnectionState.Reconnecting, $"Lost the Twitch EventSub link ({exception.Message}); reconnecting...");
                 url = Plugin.TwitchEventSubUrl;
                 subscribe = true;
                 await Task.Delay(2000, cancellation);

@@ -57,7 +57,7 @@ internal sealed class VoiceProcessor
 
         float level = (float)Math.Sqrt(sum / samples.Length);
 
-        // The floor follows quiet frames at once and rises only slowly, so speech does not lift it.
+        // The floor follows quiet frames at once and rises slowly, so speech does not lift it.
         _noiseFloor = Math.Min(Math.Max(Math.Min(level, _noiseFloor * NoiseFloorRisePerFrame), MinimumNoiseFloor), MaximumNoiseFloor);
         bool noise = level <= _noiseFloor * NoiseMargin;
         _gateGain += ((noise ? NoiseAttenuation : 1f) - _gateGain) * GateSmoothing;

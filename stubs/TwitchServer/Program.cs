@@ -15,7 +15,7 @@ public static class TwitchStandIn
     WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
     builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5080");
     WebApplication app = builder.Build();
-    int tokenSeconds = int.Parse(app.Configuration["token-seconds"] ?? "14400"), codeSeconds = int.Parse(app.Configuration["code-seconds"] ?? "1800");
+    int tokenSeconds = app.Configuration.GetValue("token-seconds", 14400), codeSeconds = app.Configuration.GetValue("code-seconds", 1800);
     var codes = new ConcurrentDictionary<string, (string UserCode, DateTime Expires)>();
     var approved = new ConcurrentDictionary<string, bool>();
     var tokens = new ConcurrentDictionary<string, DateTime>();
@@ -54,7 +54,7 @@ public static class TwitchStandIn
     app.MapGet("/activate", (string user_code) =>
     {
       approved[user_code] = true;
-      return Answer(200, "Approved; return to PEAK.", "streamer approved " + user_code);
+      return Answer(200, "Approved.", "streamer approved " + user_code);
     });
     app.MapPost("/oauth2/token", (HttpRequest request) =>
     {
@@ -65,7 +65,7 @@ public static class TwitchStandIn
         return Error(400, "invalid device code");
       return approved.ContainsKey(code.UserCode) && codes.TryRemove(deviceCode, out _) ? IssueTokens() : Error(400, "authorization_pending");
     });
-    app.MapGet("/oauth2/validate", (HttpRequest request) => Authorized(request) ? Answer(200, new { login = "streamer" }) : Error(401, "invalid access token"));
+    app.MapGet("/oauth2/validate", (HttpRequest request) => Authorized(request) ? Answer(200, new { login = "streamer" }) : Error(401, "invalid token"));
     app.MapGet("/helix/users", () => Data(new JsonObject { ["id"] = "1001", ["login"] = "streamer", ["display_name"] = "streamer" }, null));
     app.MapGet("/helix/channel_points/custom_rewards", () => { lock (state) return Answer(200, new JsonObject { ["data"] = List("rewards").DeepClone() }); });
     app.MapPost("/helix/{**list}", async (HttpRequest request, string list) =>
