@@ -24,7 +24,8 @@ public static class Host
     Start(Path.Combine("BepInEx", "config"), args.ElementAtOrDefault(1));
     for (string line; (line = Console.ReadLine()) != null && line != "quit";)
     {
-      Do(line);
+      try { Do(line); }
+      catch (Exception exception) { Console.WriteLine(exception.Message); }
       Console.WriteLine(GUI.Transcript);
     }
   }

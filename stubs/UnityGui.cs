@@ -1,5 +1,4 @@
-// Stand-in for Unity's IMGUI, uGUI, TextMeshPro and Input System. IMGUI writes each frame's labels and numbered
-// controls to a transcript; the host queues clicks and values for control N.
+// Stand-in for Unity's IMGUI (a transcript of each frame's labels and numbered controls), uGUI, TMP and Input System.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

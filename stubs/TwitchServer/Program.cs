@@ -1,5 +1,5 @@
-// Stand-in for Twitch's id, Helix and EventSub servers on 127.0.0.1; opening an activation address approves it for
-// "streamer". A redemption: POST /redeem?user=VIEWER&input=TEXT; all it keeps: GET /state.
+// Stand-in for Twitch's id, Helix and EventSub servers on 127.0.0.1; an opened activation address is approved.
+// A redemption: POST /redeem?user=VIEWER&input=TEXT; all it keeps: GET /state.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
@@ -13,6 +13,7 @@ public static class TwitchStandIn
   public static WebApplication Create(string[] args)
   {
     WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
+    builder.Logging.ClearProviders();
     builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5080");
     WebApplication app = builder.Build();
     int tokenSeconds = app.Configuration.GetValue("token-seconds", 14400), codeSeconds = app.Configuration.GetValue("code-seconds", 1800);
