@@ -1,4 +1,4 @@
-// The host example: loads the plug-in as BepInEx does and turns each typed line into a player's action.
+// The host example: loads the plug-in as BepInEx does; each typed line is a player's action.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for BepInEx 5: plug-in base, console log, paths and a real .cfg config file, saved on every set.
+// Stand-in for BepInEx 5: plug-in base, console log, paths and a real .cfg file, saved on every set.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

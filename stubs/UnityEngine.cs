@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: objects, components, the frame loop, time, input, physics and plain value types.
+// Stand-in for the Unity engine: objects, components, frame loop, time, input, physics and value types.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -16,7 +16,7 @@ using Newtonsoft.Json.Linq;
 
 namespace PeakTwitchIntegration;
 
-/// <summary>Works on background tasks; the game reads its state only through <see cref="Snapshot"/>.</summary>
+/// <summary>Works on background tasks; the game reads its state through <see cref="Snapshot"/>.</summary>
 internal sealed class TwitchClient
 {
     private const string CannonRewardTitle = "[PEAK] Cannon Launch";
