@@ -134,7 +134,7 @@ public static class Host
       return button;
     }).ToArray();
     for (int i = 0; i < 3; i++)
-      buttons[i].navigation = new Navigation { mode = Navigation.Mode.Vertical, selectOnUp = buttons.ElementAtOrDefault(i - 1), selectOnDown = buttons.ElementAtOrDefault(i + 1) };
+      buttons[i].navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = buttons.ElementAtOrDefault(i - 1), selectOnDown = buttons.ElementAtOrDefault(i + 1) };
     buttons[0].onClick.AddListener(() => pauseMenu.SetActive(false));
     page.GetComponent<PauseMenuMainPage>().resumeButton = buttons[0];
     typeof(PauseMenuMainPage).GetField("m_settingsButton", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page.GetComponent<PauseMenuMainPage>(), buttons[1]);

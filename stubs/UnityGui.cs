@@ -88,7 +88,7 @@ namespace UnityEngine.UI
 
   public struct Navigation
   {
-    public enum Mode { None, Vertical }
+    public enum Mode { None, Explicit }
     public Mode mode;
     public Selectable selectOnUp, selectOnDown;
   }

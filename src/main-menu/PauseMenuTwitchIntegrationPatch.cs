@@ -66,7 +66,7 @@ internal static class PauseMenuTwitchIntegrationPatch
   private static void ConfigureNavigation(Button template, Button button)
   {
     Navigation navigation = template.navigation;
-    if (navigation.mode != Navigation.Mode.Vertical)
+    if (navigation.mode != Navigation.Mode.Explicit)
     {
       button.navigation = navigation;
       return;
@@ -83,7 +83,7 @@ internal static class PauseMenuTwitchIntegrationPatch
     if (templateNext != null)
     {
       Navigation nextNavigation = templateNext.navigation;
-      if (nextNavigation.mode == Navigation.Mode.Vertical)
+      if (nextNavigation.mode == Navigation.Mode.Explicit)
       {
         nextNavigation.selectOnUp = button;
         templateNext.navigation = nextNavigation;
