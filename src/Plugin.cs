@@ -1,16 +1,9 @@
 using System;
-using System.Collections;
-using System.Net.WebSockets;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Photon.Pun;
-using Photon.Voice;
-using Photon.Voice.PUN;
-using Photon.Voice.Unity;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

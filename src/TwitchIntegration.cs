@@ -1,9 +1,3 @@
-using System.Net.WebSockets;
-using BepInEx;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using UnityEngine;
-
 namespace PeakTwitchIntegration
 {
     internal readonly struct TwitchConnectionSnapshot

@@ -79,8 +79,6 @@ namespace Photon.Voice
   public class FrameOut<T> { public readonly T[] Buf; public FrameOut(T[] buf) => Buf = buf; }
 }
 
-namespace Photon.Voice.PUN { public class PunVoiceClient { } }
-
 namespace Photon.Voice.Unity
 {
   public class Speaker : MonoBehaviour

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using HarmonyLib;
-using Photon.Pun;
 using Photon.Voice;
 using Photon.Voice.Unity;
 

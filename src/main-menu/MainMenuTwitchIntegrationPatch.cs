@@ -1,6 +1,5 @@
 using System;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
