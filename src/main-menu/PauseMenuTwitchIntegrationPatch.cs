@@ -26,7 +26,7 @@ internal static class PauseMenuTwitchIntegrationPatch
 
     try
     {
-      Button? template = HarmonyLib.AccessTools.Field(typeof(PauseMenuMainPage), "m_settingsButton")?.GetValue(__instance) as Button
+      Button? template = AccessTools.Field(typeof(PauseMenuMainPage), "m_settingsButton")?.GetValue(__instance) as Button
           ?? __instance.resumeButton;
       if (template == null || template.transform.parent == null)
       {
