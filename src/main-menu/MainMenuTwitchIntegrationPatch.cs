@@ -162,13 +162,13 @@ internal static class MainMenuTwitchIntegrationPatch
 
   private static void FillPolygon(Color32[] pixels, int textureSize, Vector2[] polygon, Color32 color)
   {
-    for (int x = 0; x < textureSize; x++)
+    for (int y = 0; y < textureSize; y++)
     {
-      for (int y = 0; y < textureSize; y++)
+      for (int x = 0; x < textureSize; x++)
       {
-        if (ContainsPoint(polygon, y + 0.5f, x + 0.5f))
+        if (ContainsPoint(polygon, x + 0.5f, y + 0.5f))
         {
-          pixels[(x * textureSize) + y] = color;
+          pixels[(y * textureSize) + x] = color;
         }
       }
     }
@@ -193,11 +193,11 @@ internal static class MainMenuTwitchIntegrationPatch
 
   private static void FillRectangle(Color32[] pixels, int textureSize, int left, int bottom, int right, int top, Color32 color)
   {
-    for (int x = bottom; x < top; x++)
+    for (int y = bottom; y < top; y++)
     {
-      for (int y = left; y < right; y++)
+      for (int x = left; x < right; x++)
       {
-        pixels[(x * textureSize) + y] = color;
+        pixels[(y * textureSize) + x] = color;
       }
     }
   }
