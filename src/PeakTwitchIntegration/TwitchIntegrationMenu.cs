@@ -410,8 +410,8 @@ internal sealed class TwitchIntegrationMenuController : MonoBehaviour
         GUI.enabled = wasPushEnabled && Plugin.CanEditTeammatePushForce;
         var pushForce = Mathf.Round(GUILayout.HorizontalSlider(
             Plugin.EffectiveTeammatePushForce,
-            200f,
-            800f) / 25f) * 25f;
+            TeammatePushController.MinimumPushForce,
+            TeammatePushController.MaximumPushForce) / 25f) * 25f;
         if (Plugin.CanEditTeammatePushForce &&
             Mathf.Abs(pushForce - Plugin.EffectiveTeammatePushForce) >= 12.5f)
         {
